@@ -35,9 +35,9 @@ namespace QuameZa
 		bool stopped = false;
 		System.ComponentModel.IContainer components = null;
 		private static object syncRoot = new Object();
-		public static string INDEX_DIRlistings = @"E:\index_active_full\";
-		static FileInfo INDEX_DIRagents = new FileInfo(@"E:\index_agents");
-		static FileInfo INDEX_DIRoffices = new FileInfo(@"E:\index_offices");
+		public static string INDEX_DIRlistings = @"E:/index_active_full/";
+		static FileInfo INDEX_DIRagents = new FileInfo(@"E:/index_agents");
+		static FileInfo INDEX_DIRoffices = new FileInfo(@"E:/index_offices");
 		
 		static Dictionary<string, string> PropertyTypes = new Dictionary<string, string>();
 		static Dictionary<string, string> forcedincludes = new Dictionary<string, string>();
@@ -94,7 +94,8 @@ namespace QuameZa
 				binding.Security.Mode = SecurityMode.None;
 				binding.ReceiveTimeout = new TimeSpan(1, 0, 0, 0);
 				binding.SendTimeout = new TimeSpan(1, 0, 0, 0);
-				binding.ReliableSession.InactivityTimeout = new TimeSpan(1, 0, 0, 0);
+				if (binding.ReliableSession != null)
+					binding.ReliableSession.InactivityTimeout = new TimeSpan(1, 0, 0, 0);
 				binding.MaxReceivedMessageSize = int.MaxValue;
 				binding.ReaderQuotas = new XmlDictionaryReaderQuotas()
 				{
@@ -114,7 +115,7 @@ namespace QuameZa
 				serviceHost.Open();
 				System.Diagnostics.EventLog.WriteEntry("Application Error", "NC Index On", System.Diagnostics.EventLogEntryType.Error);
 				new Thread(new ThreadStart(InitServer)).Start();
-				if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + @"\SyncModeTargets.txt"))
+				if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + @"/SyncModeTargets.txt"))
 				{
 					System.Diagnostics.EventLog.WriteEntry("Application Error", "NC Index - child role", System.Diagnostics.EventLogEntryType.Error);
 					new Thread(new ThreadStart(Updater.UpdateFromaPackage)).Start();
@@ -122,9 +123,9 @@ namespace QuameZa
 				else
 				{
 					System.Diagnostics.EventLog.WriteEntry("Application Error", "NC Index - master role", System.Diagnostics.EventLogEntryType.Error);
-					INDEX_DIRlistings = @"C:\IndexBase\index_active_full\";
-					INDEX_DIRagents = new FileInfo(@"C:\IndexBase\index_agents");
-					INDEX_DIRoffices = new FileInfo(@"C:\IndexBase\index_offices");
+					INDEX_DIRlistings = @"C:/IndexBase/index_active_full/";
+					INDEX_DIRagents = new FileInfo(@"C:/IndexBase/index_agents");
+					INDEX_DIRoffices = new FileInfo(@"C:/IndexBase/index_offices");
 				}
 
 			}
@@ -166,7 +167,7 @@ namespace QuameZa
 					PropertyTypes.Add("Fractional Interest".ToLower(), "6");
 
 
-                    XmlReader reader = XmlReader.Create(AppDomain.CurrentDomain.BaseDirectory + @"\region.xml");
+                    XmlReader reader = XmlReader.Create(AppDomain.CurrentDomain.BaseDirectory + @"/region.xml");
 					reader.MoveToContent();
 					while (reader.Read())
 					{
@@ -285,7 +286,7 @@ namespace QuameZa
 
 
 
-                    reader = XmlReader.Create(AppDomain.CurrentDomain.BaseDirectory + @"\region_zip.xml");
+                    reader = XmlReader.Create(AppDomain.CurrentDomain.BaseDirectory + @"/region_zip.xml");
 					
 					while (reader.Read())
 					{
@@ -340,7 +341,7 @@ namespace QuameZa
 						lforcedincludes.Add(forced + "s", "");
 					}
 
-					string path = AppDomain.CurrentDomain.BaseDirectory + @"\reterms.txt";
+					string path = AppDomain.CurrentDomain.BaseDirectory + @"/reterms.txt";
 					string[] termstemp = System.IO.File.ReadAllLines(path);
 					foreach (var etemp in termstemp)
 					{
@@ -355,7 +356,7 @@ namespace QuameZa
 						}
 					}
 					
-					path = AppDomain.CurrentDomain.BaseDirectory + @"\retermsdescs.txt";
+					path = AppDomain.CurrentDomain.BaseDirectory + @"/retermsdescs.txt";
 					termstemp = System.IO.File.ReadAllLines(path);
 					string stored = "";
 					foreach (var etemp in termstemp)
@@ -1032,7 +1033,7 @@ namespace QuameZa
                                 string regex = filtr.Replace(",", " ");
 
                                 filtr = "\"" + filtr.Replace(",", "") + "\"~999";
-                                boolquery.Add(new TermQuery(new Term("regiontext", filtr)), BooleanClause.Occur.MUST);
+                                boolquery.Add(new QueryParser("regiontext", analyzer).Parse(filtr), BooleanClause.Occur.MUST);
                                 dbg += "<br/>regiontext:" + filtr + " (must)";
                             }
                             else if (lkey == "listing_type")
@@ -1723,7 +1724,7 @@ namespace QuameZa
                         precheck = precheck + word + " ";
                     }
 
-                    if (w == split.Length - 1 || !runner.ContainsKey(split[w + 1]))
+                    if (w == split.Length - 1 || !runner.ContainsKey(split[w + 1].ToLower()))
                     {
                         if (found > 0)
                         {

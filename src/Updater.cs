@@ -40,9 +40,9 @@ namespace QuameZa
                 // comma-separated ids already handled at that value on its second line. Without
                 // the file, the first pass starts from DateTime(0) and reads from the oldest
                 // listing.
-                if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\syncstate.txt"))
+                if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "/syncstate.txt"))
                 {
-                    string state = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\syncstate.txt");
+                    string state = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "/syncstate.txt");
                     var data = state.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                     // RemoveEmptyEntries drops blank lines, so if the id list was empty the next
                     // non-empty line (the stats block) becomes data[1]. Its text then becomes the
@@ -53,7 +53,7 @@ namespace QuameZa
 
                 // Each line names a mirror target; it is turned into a folder name under the index
                 // directory, and every pass writes one package there.
-                var updateModeFolderTargets = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "\\SyncModeTargets.txt");
+                var updateModeFolderTargets = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "/SyncModeTargets.txt");
                 var baseIndexDir = IndexManager.INDEX_DIRlistings;
                 if (fdirectorys.Count == 0)
                 {
@@ -65,7 +65,7 @@ namespace QuameZa
                         Directory d = FSDirectory.Open(folder);
                         // The dictionary key is the last path segment, for example "CA_active" or
                         // "all_inactive". It must match the state_status keys built per row.
-                        var key = indexName.Split('\\').Last();
+                        var key = Path.GetFileName(indexName);
                         fdirectorys.Add(key, d);
                     }
                 }
@@ -216,7 +216,7 @@ namespace QuameZa
                                 if (!fdirectorys.ContainsKey(key))
                                 {
                                     Log("index does not exist:" + key + "<br/>");
-                                    var fileName = baseIndexDir + "\\" + key;
+                                    var fileName = baseIndexDir + "/" + key;
                                     System.IO.Directory.CreateDirectory(fileName);
                                     var folder = new FileInfo(fileName);
                                     Directory d = FSDirectory.Open(folder);
@@ -409,7 +409,7 @@ namespace QuameZa
                         // The sync point is saved only after the indexes and packages are written.
                         // If the pass fails before this point, the next pass reads the same batch
                         // again.
-                        File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\syncstate.txt", syncTime + "\r\n" + reindexed.ToString() + "\r\n\r\n" + stats + "\r\n\r\nRowcount:" + rowcount);
+                        File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "/syncstate.txt", syncTime + "\r\n" + reindexed.ToString() + "\r\n\r\n" + stats + "\r\n\r\nRowcount:" + rowcount);
                         // A full batch (50 or more rows) means more rows may be waiting, so the
                         // loop runs again at once. Otherwise it waits about a minute, checking
                         // stop every second.
@@ -468,7 +468,7 @@ namespace QuameZa
             Log("Child mode entered");
             try
             {
-                var baseIndexDir = "E:\\index_active_full\\";
+                var baseIndexDir = "E:/index_active_full/";
 
                 if (fdirectorys.Count == 0)
                 {
@@ -478,7 +478,7 @@ namespace QuameZa
                         string indexName = dir;
                         var folder = new FileInfo(indexName);
                         Directory d = FSDirectory.Open(folder);
-                        var key = indexName.Split('\\').Last();
+                        var key = Path.GetFileName(indexName);
                         fdirectorys.Add(key, d);
                     }
                 }
@@ -511,7 +511,7 @@ namespace QuameZa
 
                         try
                         {
-                            var path = @"\\fileserver.example\C\IndexBase\index_active_full\";
+                            var path = @"//fileserver.example/C/IndexBase/index_active_full/";
                             var prefix = Environment.MachineName.Replace('/', '-').Replace('\\', '-').Replace(':', '-').Replace('$', '-').Trim('-');
                             files = System.IO.Directory.GetFiles(path + prefix + "-E-index_active_full");
                             impersonatedUser.Undo();
@@ -723,7 +723,7 @@ namespace QuameZa
                             stats += "disposed ms:" + DateTime.Now.Subtract(now).TotalMilliseconds + "\r\n";
 
 
-                            File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\syncstate.txt", "\r\n\r\n\r\n" + stats + "\r\n\r\nRowcount:" + rowcount);
+                            File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "/syncstate.txt", "\r\n\r\n\r\n" + stats + "\r\n\r\nRowcount:" + rowcount);
 
                             Updater.LogonUser("administrator", "FILESERVER", "<password>", Updater.LOGON32_LOGON_NEW_CREDENTIALS,
                                                  Updater.LOGON32_PROVIDER_DEFAULT, ref p);
@@ -779,8 +779,8 @@ namespace QuameZa
         int SECURITY_IMPERSONATION_LEVEL, ref IntPtr duplicateTokenHandle);
 
         /// <summary>
-        /// Maps a listing row to a Lucene document. Id-like and numeric columns become float
-        /// numeric fields, a few fields are searchable as terms, and the rest are only stored.
+        /// Maps a listing row to a Lucene document. Numeric columns become float numeric fields,
+        /// ids and a few other fields are searchable as terms, and the rest are only stored.
         /// Three combined search fields are added at the end.
         /// </summary>
         public class IndexDefinition : IIndexDefinition<Dictionary<string, string>>
@@ -816,7 +816,7 @@ namespace QuameZa
                     }
                     // A value that does not parse as a number is stored as 0, so empty numbers
                     // match 0 in range queries.
-                    if (name != "mls_id" && (name.EndsWith("_id") || name == "beds" || name == "id" || name == "baths" || name == "price" || name == "square_feet" || name == "year_built"))
+                    if (name != "mls_id" && (name == "beds" || name == "baths" || name == "price" || name == "square_feet" || name == "year_built"))
                     {
                         var field1 = new NumericField(name, Field.Store.YES, true);
                         var val = 0f;
@@ -843,7 +843,7 @@ namespace QuameZa
                         }
                         else
                         {
-                            if (name == "active" || name == "listing_type" || name == "mls_id")
+                            if (name == "active" || name == "listing_type" || name == "mls_id" || name == "id" || name.EndsWith("_id"))
                             {
                                 doc.Add(new Field(name, value, Field.Store.YES, Field.Index.ANALYZED_NO_NORMS));
                             }
