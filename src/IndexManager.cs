@@ -126,6 +126,8 @@ namespace QuameZa
 					INDEX_DIRlistings = @"C:/IndexBase/index_active_full/";
 					INDEX_DIRagents = new FileInfo(@"C:/IndexBase/index_agents");
 					INDEX_DIRoffices = new FileInfo(@"C:/IndexBase/index_offices");
+					tUpdate = new Thread(new ThreadStart(Updater.Update));
+					tUpdate.Start();
 				}
 
 			}

@@ -78,7 +78,7 @@ namespace QuameZa
                         // Connection is opened per pass with pooling disabled, so each pass starts
                         // a fresh session; the session-level isolation setting in the query
                         // applies only to that pass.
-                        string ce = "server=203.0.113.10;uid=indexuser;password=<password>;database=newhubs;Pooling=false;Allow Zero Datetime=true";
+                        string ce = System.Configuration.ConfigurationManager.AppSettings["IndexDBConnection"];
                         MySqlConnection cc = null;
                         cc = new MySqlConnection(ce);
                         cc.Open();
@@ -118,8 +118,8 @@ namespace QuameZa
                         while (rdr.Read())
                         {
                             // Columns are taken from the first row only, so all three tables share
-                            // one schema. Rows added later with row.Values depend on the
-                            // dictionary holding the same names in the same order.
+                            // one schema, with the row's hash last. Rows added later with row.Values
+                            // depend on the dictionary holding the same names in the same order.
                             if (rowcount == 0)
                             {
                                 for (int i = 0; i < rdr.FieldCount; i++)
@@ -132,6 +132,9 @@ namespace QuameZa
                                         ddata.Columns.Add(name);
                                     }
                                 }
+                                adata.Columns.Add("hash");
+                                udata.Columns.Add("hash");
+                                ddata.Columns.Add("hash");
                             }
                             rowcount++;
 
@@ -206,9 +209,8 @@ namespace QuameZa
                             // because it contains "active".
                             var oposit = key.Contains("inactive") ? key.Replace("inactive", "active") : key.Replace("active", "inactive");
                             // Two passes: z=0 uses the state index (for example "CA_active"), and
-                            // z=1 uses the combined one, because key is set to "all_"+status at
-                            // the end of the first pass. On the second pass oposit still names the
-                            // state opposite.
+                            // z=1 uses the combined one, because key is set to "all_"+status and
+                            // oposit to the combined opposite at the end of the first pass.
                             for(int z=0;z<2;z++)
                             {
                                 // A missing index is created empty. The writer is opened with
@@ -262,19 +264,11 @@ namespace QuameZa
                                                                  (row,
                                                                   new IndexDefinition(),
                                                                   new FileSystemIndexLocation(new DirectoryInfo(baseIndexDir + "/" + key)));
-                                            // One row of the update table can be added per
-                                            // matching pass, so a package may hold the same
-                                            // listing twice.
-                                            udata.Rows.Add(row.Values);
+                                            // Only the state pass adds the row to the package; the
+                                            // mirror applies it to the state and the "all_" index.
+                                            if (z == 0)
+                                                udata.Rows.Add(row.Values.ToArray());
                                             queue(updateTask);
-                                            if (!key.Contains("inactive")) //if it's active listing then also update it in the complete index
-                                            {
-                                                var fullUpdateTask = new EntityUpdateTask<Dictionary<string, string>>
-                                                                 (row,
-                                                                  new IndexDefinition(),
-                                                                  new FileSystemIndexLocation(new DirectoryInfo(baseIndexDir + "/" + fullKey)));
-                                                queue(fullUpdateTask);
-                                            }
                                             Log("listing updated:" + id + "<br/>");
                                         }
                                     }
@@ -297,14 +291,9 @@ namespace QuameZa
                                         // The delete table carries the full new row; on the mirror
                                         // side only its id and status are used to pick the index
                                         // to remove it from.
-                                        ddata.Rows.Add(row.Values);
+                                        if (z == 0)
+                                            ddata.Rows.Add(row.Values.ToArray());
                                         queue(deleteOposit);
-                                        if (key.Contains("inactive")) //if it became inactive then also delete it from the complete index
-                                        {
-                                            var fullDeleteTask = new EntityDeleteTask<Dictionary<string, string>>
-                                                                    (new FileSystemIndexLocation(new DirectoryInfo(baseIndexDir + "/" + fullKey)), "id",id);
-                                            queue(fullDeleteTask);
-                                        }
                                         Log("listing deleted from oposit status:" + id + "<br/>");
                                     }
                                 }
@@ -315,18 +304,12 @@ namespace QuameZa
                                         fullIndex.Add(baseIndexDir + "/" + key, new List<Dictionary<string, string>>());
                                     }
                                     fullIndex[baseIndexDir + "/" + key].Add(row);
-                                    adata.Rows.Add(row.Values);
-                                    if (!key.Contains("inactive")) //active listings goes to full index too
-                                    {
-                                        if (!fullIndex.ContainsKey(baseIndexDir + "/" + fullKey))
-                                        {
-                                            fullIndex.Add(baseIndexDir + "/" + fullKey, new List<Dictionary<string, string>>());
-                                        }
-                                        fullIndex[baseIndexDir + "/" + fullKey].Add(row);
-                                    }
+                                    if (z == 0)
+                                        adata.Rows.Add(row.Values.ToArray());
                                     Log("listing inserted:" + id + "<br/>");
                                 }
                                 key = "all_" + status;
+                                oposit = "all_" + (status == "active" ? "inactive" : "active");
                             }
                             ubd++;
                         }

@@ -9,6 +9,11 @@ namespace QuameZa.Tests
     [Collection("service")]
     public class SearchRuleTests
     {
+        public SearchRuleTests()
+        {
+            IndexManager.INDEX_DIRlistings = Sync.Mirror;
+        }
+
         static List<string> Ids(string query, Dictionary<string, string> filters, string sortby = "price", string sortorder = "asc", int page = 1, int perpage = 10)
         {
             return ServiceTests.Fields(IndexManager.Search("property", query, filters, sortby, sortorder, page, perpage))

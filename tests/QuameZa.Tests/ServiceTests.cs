@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using System.Data;
 using System.Linq;
 using System.Threading;
@@ -91,14 +93,99 @@ namespace QuameZa.Tests
             Assert.Equal("OK", ds.Tables["status"].Rows[0]["status"]);
         }
 
+        Thread MasterLoop()
+        {
+            return (Thread)typeof(IndexManager).GetField("tUpdate", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service.Manager);
+        }
+
+        static DataSet Package(string file)
+        {
+            var ds = new DataSet();
+            using (var stream = File.OpenRead(file))
+                ds.ReadXml(stream);
+            return ds;
+        }
+
+        static string[] Ids(DataSet package, string table)
+        {
+            return package.Tables[table] == null ? new string[0] : package.Tables[table].Rows.Cast<DataRow>().Select(r => (string)r["id"]).ToArray();
+        }
+
+        [Fact]
+        public void Job08_MasterSync()
+        {
+            service.Stop();
+            Thread.Sleep(2000);
+            Updater.stop = false;
+            Sync.Reset();
+            Sync.Listing(301, 1, 1, "Craftsman bungalow with hardwood floors", "2026-12-01 10:00:00");
+            Sync.Listing(302, 1, 1, "Modern loft downtown", "2026-12-01 10:00:00");
+            Sync.Listing(303, 2, 0, "Sold ranch", "2026-12-01 10:00:00");
+            Sync.Listing(304, 4, 1, "A state without an abbreviation", "2026-12-01 10:00:00");
+            File.WriteAllText("SyncModeTargets.txt", Sync.Target);
+            Directory.CreateDirectory(Sync.Master);
+            File.Delete("syncstate.txt");
+
+            service.Start();
+            ServiceFixture.WaitFor(() => File.Exists("syncstate.txt"));
+
+            Assert.Contains("NC Index - master role", ServiceFixture.Log());
+            var client = service.Client();
+            var ca = Fields(client.Search("property", "", new Dictionary<string, string> { { "regionid", "1" } }, "", "", 1, 10));
+            Assert.Equal(2, ca.Count);
+            Assert.Single(ca, f => f.Contains("\"id\":\"301\""));
+            Assert.Single(Fields(client.Search("property", "bungalow", new Dictionary<string, string>(), "", "", 1, 10)));
+            Assert.Contains("\"id\":\"303\"", Fields(client.Search("property", "ranch", new Dictionary<string, string> { { "active", "0" } }, "", "", 1, 10)).Single());
+            var package = Package(Directory.GetFiles(Sync.Master + Sync.Target).Single());
+            Assert.Equal(new[] { "301", "302", "303" }, Ids(package, "add"));
+            Assert.Equal("Craftsman bungalow with hardwood floors", package.Tables["add"].Rows[0]["description"]);
+            Assert.StartsWith("12/01/2026 10:00:00\r\n, 301, 302, 303", File.ReadAllText("syncstate.txt"));
+        }
+
+        [Fact]
+        public void Job08_Rule_ChangedRowsReplaceFlippedRowsMoveOthersStay()
+        {
+            service.Stop();
+            Assert.True(MasterLoop().Join(10000));
+            Sync.Exec("UPDATE listing SET description = 'Craftsman bungalow, new roof', updated = '2026-12-01 11:00:00' WHERE id = 301");
+            Sync.Exec("UPDATE listing SET active = 0, updated = '2026-12-01 11:00:00' WHERE id = 302");
+            // The ids of the last pass are left out of the next one, so the changes come in on the second pass.
+            Updater.Update();
+            Updater.Update();
+
+            foreach (var index in new[] { "CA_active", "all_active" })
+            {
+                Assert.Equal(1, Sync.Count(Sync.Master + index, "301"));
+                Assert.Equal("Craftsman bungalow, new roof", Sync.Value(Sync.Master + index, "301", "description"));
+                Assert.Equal(0, Sync.Count(Sync.Master + index, "302"));
+            }
+            foreach (var index in new[] { "CA_inactive", "all_inactive" })
+                Assert.Equal(1, Sync.Count(Sync.Master + index, "302"));
+            Assert.Equal(1, Sync.Count(Sync.Master + "all_inactive", "303"));
+            Assert.Equal(0, Sync.Count(Sync.Master + "all_active", "304"));
+            var package = Package(Directory.GetFiles(Sync.Master + Sync.Target).OrderBy(f => File.GetLastWriteTimeUtc(f)).Last());
+            Assert.Equal(new[] { "301" }, Ids(package, "update"));
+            Assert.Equal(new[] { "302" }, Ids(package, "delete"));
+            Assert.Equal(new[] { "302" }, Ids(package, "add"));
+        }
+
         [Fact]
         public void Job10_StopEndsTheLoops()
         {
+            Updater.stop = false;
             var mirror = new Thread(Updater.UpdateFromaPackage);
             mirror.Start();
             Thread.Sleep(1000);
             service.Stop();
             Assert.True(mirror.Join(5000));
+
+            Updater.stop = false;
+            File.Delete("syncstate.txt");
+            File.WriteAllText("SyncModeTargets.txt", Sync.Target);
+            service.Start();
+            ServiceFixture.WaitFor(() => File.Exists("syncstate.txt"));
+            service.Stop();
+            Assert.True(MasterLoop().Join(5000));
         }
     }
 
