@@ -548,14 +548,11 @@ namespace QuameZa
 
                             foreach (DataTable dtable in ds.Tables)
                             {
-                                // row is created once per table and keeps the first value of each
-                                // column, so later rows in the same table reuse the values of the
-                                // first row.
-                                var row = new Dictionary<string, string>();
                                 foreach (DataRow drow in dtable.Rows)
                                 {
                                     rowcount++;
 
+                                    var row = new Dictionary<string, string>();
                                     var id = "";
                                     var state = "";
                                     var status = "";
@@ -577,77 +574,67 @@ namespace QuameZa
                                             {
                                                 status = drow[dcolumn].ToString() == "1" ? "active" : "inactive";
                                             }
-                                            // The routing runs once for every hashed column, not
-                                            // once per row, so one row can queue the same task
-                                            // several times. The state and status used are only
-                                            // those read so far in column order.
-                                            if (!name.Contains("_date") && !name.Contains("updated") && !name.Contains("created") && !name.Contains("crawled"))
-                                            {
-
-                                                Log("got state:" + state + "<br/>");
-
-                                                var key = state + "_" + status;
-                                                var fullKey = "all_" + status;
-                                                var oposit = key.Contains("inactive") ? key.Replace("inactive", "active") : key.Replace("active", "inactive");
-                                                if (fdirectorys.ContainsKey(key))
-                                                {
-                                                    Log("index exists:" + key + "<br/>");
-                                                    if (dtable == tUpdata) //if the document exists but was changed, then this code is executed.
-                                                    {
-                                                        var updateTask = new EntityUpdateTask<Dictionary<string, string>>
-                                                                             (row,
-                                                                              new IndexDefinition(),
-                                                                              new FileSystemIndexLocation(new DirectoryInfo(baseIndexDir + "/" + key)));
-                                                        queue(updateTask);
-                                                        if (!key.Contains("inactive")) //if it's active listing then also update it in the complete index
-                                                        {
-                                                            var fullUpdateTask = new EntityUpdateTask<Dictionary<string, string>>
-                                                                             (row,
-                                                                              new IndexDefinition(),
-                                                                              new FileSystemIndexLocation(new DirectoryInfo(baseIndexDir + "/" + fullKey)));
-                                                            queue(fullUpdateTask);
-                                                        }
-                                                    }
-                                                }
-                                                if (fdirectorys.ContainsKey(oposit)) //listings switches either from active to inactive or visa/versa, so we have to find them and delete from opposite index
-                                                {
-                                                    Log("oposit index exists:" + key + "<br/>");
-                                                    if (dtable == tDdata)
-                                                    {
-                                                        Log("listing exists in the oposit status:" + id + "<br/>");
-                                                        var deleteOposit = new EntityDeleteTask<Dictionary<string, string>>
-                                                                              (new FileSystemIndexLocation(new DirectoryInfo(baseIndexDir + "/" + (oposit))),"id",id);
-                                                        queue(deleteOposit);
-                                                        if (key.Contains("inactive")) //if it became inactive then also delete it from the complete index
-                                                        {
-                                                            var fullDeleteTask = new EntityDeleteTask<Dictionary<string, string>>
-                                                                                    (new FileSystemIndexLocation(new DirectoryInfo(baseIndexDir + "/" + fullKey)), "id",id);
-                                                            queue(fullDeleteTask);
-                                                        }
-                                                        Log("listing deleted from oposit status:" + id + "<br/>");
-                                                    }
-                                                }
-                                                if (dtable == tAdata) //this is new listing so create  file with listings to be indexed, will index it after the loop is finished
-                                                {
-                                                    if (!fullIndex.ContainsKey(baseIndexDir + "/" + key))
-                                                    {
-                                                        fullIndex.Add(baseIndexDir + "/" + key, new List<Dictionary<string, string>>());
-                                                    }
-                                                    fullIndex[baseIndexDir + "/" + key].Add(row);
-                                                    if (!key.Contains("inactive")) //active listings goes to full index too
-                                                    {
-                                                        if (!fullIndex.ContainsKey(baseIndexDir + "/" + fullKey))
-                                                        {
-                                                            fullIndex.Add(baseIndexDir + "/" + fullKey, new List<Dictionary<string, string>>());
-                                                        }
-                                                        fullIndex[baseIndexDir + "/" + fullKey].Add(row);
-                                                    }
-                                                    Log("listing inserted:" + id + "<br/>");
-                                                }
-                                                ubd++;
-                                            }
                                         }
                                     }
+                                    // The row is routed once, after all its columns are read. Each
+                                    // table holds a listing once; it is applied to the state index
+                                    // and to the "all_" index of the same status.
+
+                                    Log("got state:" + state + "<br/>");
+
+                                    var key = state + "_" + status;
+                                    var fullKey = "all_" + status;
+                                    var oposit = key.Contains("inactive") ? key.Replace("inactive", "active") : key.Replace("active", "inactive");
+                                    if (fdirectorys.ContainsKey(key))
+                                    {
+                                        Log("index exists:" + key + "<br/>");
+                                        if (dtable == tUpdata) //if the document exists but was changed, then this code is executed.
+                                        {
+                                            var updateTask = new EntityUpdateTask<Dictionary<string, string>>
+                                                                 (row,
+                                                                  new IndexDefinition(),
+                                                                  new FileSystemIndexLocation(new DirectoryInfo(baseIndexDir + "/" + key)));
+                                            queue(updateTask);
+                                            //also update it in the complete index
+                                            var fullUpdateTask = new EntityUpdateTask<Dictionary<string, string>>
+                                                             (row,
+                                                              new IndexDefinition(),
+                                                              new FileSystemIndexLocation(new DirectoryInfo(baseIndexDir + "/" + fullKey)));
+                                            queue(fullUpdateTask);
+                                        }
+                                    }
+                                    if (fdirectorys.ContainsKey(oposit)) //listings switches either from active to inactive or visa/versa, so we have to find them and delete from opposite index
+                                    {
+                                        Log("oposit index exists:" + key + "<br/>");
+                                        if (dtable == tDdata)
+                                        {
+                                            Log("listing exists in the oposit status:" + id + "<br/>");
+                                            var deleteOposit = new EntityDeleteTask<Dictionary<string, string>>
+                                                                  (new FileSystemIndexLocation(new DirectoryInfo(baseIndexDir + "/" + (oposit))),"id",id);
+                                            queue(deleteOposit);
+                                            //also delete it from the complete index of the opposite status
+                                            var fullDeleteTask = new EntityDeleteTask<Dictionary<string, string>>
+                                                                    (new FileSystemIndexLocation(new DirectoryInfo(baseIndexDir + "/all_" + (status == "active" ? "inactive" : "active"))), "id",id);
+                                            queue(fullDeleteTask);
+                                            Log("listing deleted from oposit status:" + id + "<br/>");
+                                        }
+                                    }
+                                    if (dtable == tAdata) //this is new listing so create  file with listings to be indexed, will index it after the loop is finished
+                                    {
+                                        if (!fullIndex.ContainsKey(baseIndexDir + "/" + key))
+                                        {
+                                            fullIndex.Add(baseIndexDir + "/" + key, new List<Dictionary<string, string>>());
+                                        }
+                                        fullIndex[baseIndexDir + "/" + key].Add(row);
+                                        //new listings go to the complete index too
+                                        if (!fullIndex.ContainsKey(baseIndexDir + "/" + fullKey))
+                                        {
+                                            fullIndex.Add(baseIndexDir + "/" + fullKey, new List<Dictionary<string, string>>());
+                                        }
+                                        fullIndex[baseIndexDir + "/" + fullKey].Add(row);
+                                        Log("listing inserted:" + id + "<br/>");
+                                    }
+                                    ubd++;
                                 }
                             }
                             stats += "proc loop ms:" + DateTime.Now.Subtract(now).TotalMilliseconds + "\r\n";
@@ -655,6 +642,8 @@ namespace QuameZa
 
                             foreach (var list in fullIndex)
                             {
+                                // An index the adds create is known to the updates and deletes of later packages.
+                                fdirectorys[Path.GetFileName(list.Key)] = FSDirectory.Open(new FileInfo(list.Key));
                                 var writer = new DirectoryIndexWriter(new DirectoryInfo(list.Key), false);
                                 var doingIndexBatch = false;
                                 while (!doingIndexBatch)

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -118,8 +119,8 @@ namespace QuameZa.Tests
             Thread.Sleep(2000);
             Updater.stop = false;
             Sync.Reset();
-            Sync.Listing(301, 1, 1, "Craftsman bungalow with hardwood floors", "2026-12-01 10:00:00");
-            Sync.Listing(302, 1, 1, "Modern loft downtown", "2026-12-01 10:00:00");
+            Sync.Listing(301, 3, 1, "Craftsman bungalow with hardwood floors", "2026-12-01 10:00:00");
+            Sync.Listing(302, 3, 1, "Modern loft downtown", "2026-12-01 10:00:00");
             Sync.Listing(303, 2, 0, "Sold ranch", "2026-12-01 10:00:00");
             Sync.Listing(304, 4, 1, "A state without an abbreviation", "2026-12-01 10:00:00");
             File.WriteAllText("SyncModeTargets.txt", Sync.Target);
@@ -131,15 +132,17 @@ namespace QuameZa.Tests
 
             Assert.Contains("NC Index - master role", ServiceFixture.Log());
             var client = service.Client();
-            var ca = Fields(client.Search("property", "", new Dictionary<string, string> { { "regionid", "1" } }, "", "", 1, 10));
-            Assert.Equal(2, ca.Count);
-            Assert.Single(ca, f => f.Contains("\"id\":\"301\""));
+            var ny = Fields(client.Search("property", "", new Dictionary<string, string> { { "regionid", "3" } }, "", "", 1, 10));
+            Assert.Equal(2, ny.Count);
+            Assert.Single(ny, f => f.Contains("\"id\":\"301\""));
             Assert.Single(Fields(client.Search("property", "bungalow", new Dictionary<string, string>(), "", "", 1, 10)));
             Assert.Contains("\"id\":\"303\"", Fields(client.Search("property", "ranch", new Dictionary<string, string> { { "active", "0" } }, "", "", 1, 10)).Single());
             var package = Package(Directory.GetFiles(Sync.Master + Sync.Target).Single());
-            Assert.Equal(new[] { "301", "302", "303" }, Ids(package, "add"));
-            Assert.Equal("Craftsman bungalow with hardwood floors", package.Tables["add"].Rows[0]["description"]);
-            Assert.StartsWith("12/01/2026 10:00:00\r\n, 301, 302, 303", File.ReadAllText("syncstate.txt"));
+            Assert.Equal(new[] { "301", "302", "303" }, Ids(package, "add").OrderBy(id => id));
+            Assert.Equal("Craftsman bungalow with hardwood floors", package.Tables["add"].Select("id = '301'").Single()["description"]);
+            var state = File.ReadAllText("syncstate.txt").Split(new[] { "\r\n" }, System.StringSplitOptions.None);
+            Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), DateTime.Parse(state[0]));
+            Assert.Equal(new[] { "301", "302", "303" }, state[1].Split(',').Select(id => id.Trim()).Where(id => id != "").OrderBy(id => id));
         }
 
         [Fact]
@@ -153,13 +156,13 @@ namespace QuameZa.Tests
             Updater.Update();
             Updater.Update();
 
-            foreach (var index in new[] { "CA_active", "all_active" })
+            foreach (var index in new[] { "NY_active", "all_active" })
             {
                 Assert.Equal(1, Sync.Count(Sync.Master + index, "301"));
                 Assert.Equal("Craftsman bungalow, new roof", Sync.Value(Sync.Master + index, "301", "description"));
                 Assert.Equal(0, Sync.Count(Sync.Master + index, "302"));
             }
-            foreach (var index in new[] { "CA_inactive", "all_inactive" })
+            foreach (var index in new[] { "NY_inactive", "all_inactive" })
                 Assert.Equal(1, Sync.Count(Sync.Master + index, "302"));
             Assert.Equal(1, Sync.Count(Sync.Master + "all_inactive", "303"));
             Assert.Equal(0, Sync.Count(Sync.Master + "all_active", "304"));
@@ -167,6 +170,25 @@ namespace QuameZa.Tests
             Assert.Equal(new[] { "301" }, Ids(package, "update"));
             Assert.Equal(new[] { "302" }, Ids(package, "delete"));
             Assert.Equal(new[] { "302" }, Ids(package, "add"));
+        }
+
+        [Fact]
+        public void Job09_MirrorApply()
+        {
+            foreach (var package in Directory.GetFiles(Sync.Master + Sync.Target))
+                File.Copy(package, ServiceFixture.Share + "/" + Path.GetFileName(package));
+            Updater.stop = false;
+            File.Delete("SyncModeTargets.txt");
+            service.Start();
+            ServiceFixture.WaitFor(() => Directory.GetFiles(ServiceFixture.Share).Length == 0);
+
+            Assert.Contains("NC Index - child role", ServiceFixture.Log());
+            foreach (var index in new[] { "NY_active", "NY_inactive", "TX_inactive", "all_active", "all_inactive" })
+                foreach (var id in new[] { "301", "302", "303" })
+                    Assert.Equal(Sync.Count(Sync.Master + index, id), Sync.Count(Sync.Mirror + index, id));
+            Assert.Equal("Craftsman bungalow, new roof", Sync.Value(Sync.Mirror + "all_active", "301", "description"));
+            Assert.Equal("Sold ranch", Sync.Value(Sync.Mirror + "all_inactive", "303", "description"));
+            Assert.Equal(0, Sync.Count(Sync.Mirror + "NY_active", "302"));
         }
 
         [Fact]

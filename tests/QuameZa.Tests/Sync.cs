@@ -33,7 +33,7 @@ namespace QuameZa.Tests
         {
             foreach (var table in new[] { "listing", "region", "region_zip", "listing_type", "agent", "office" })
                 Exec("DELETE FROM " + table);
-            Exec("INSERT INTO region (id, name, abbreviated) VALUES (1, 'California', 'CA'), (2, 'Texas', 'TX'), (4, 'Nowhere', NULL), (10, 'San Jose', NULL)");
+            Exec("INSERT INTO region (id, name, abbreviated) VALUES (2, 'Texas', 'TX'), (3, 'New York', 'NY'), (4, 'Nowhere', NULL), (10, 'San Jose', NULL)");
             Exec("INSERT INTO region_zip (id, zip) VALUES (30, '95125')");
             Exec("INSERT INTO listing_type (id, name) VALUES (1, 'Single-Family'), (2, 'Condo')");
             Exec("INSERT INTO agent (id, original_name, phone) VALUES (5, 'Maria Lopez', '408-555-0100')");
