@@ -21,7 +21,7 @@ namespace Lucene.Net.Search
 
     public class BooleanClause
     {
-        public enum Occur { MUST, SHOULD, MUST_NOT }
+        public enum Occur { MUST, SHOULD }
     }
 
     public class BooleanQuery : Query
