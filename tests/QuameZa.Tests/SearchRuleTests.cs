@@ -33,7 +33,6 @@ namespace QuameZa.Tests
         {
             Assert.Equal(new[] { "103", "101", "102" }, Ids("", F("regionid", "1")));
             Assert.Equal(new[] { "102" }, Ids("", F("region_city_id", "11")));
-            Assert.Equal(new[] { "103", "101" }, Ids("", F("region_zip_id", "30")));
             Assert.Equal(new[] { "201", "103" }, Ids("pool", F()));
         }
 

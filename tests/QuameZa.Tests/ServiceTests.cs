@@ -36,6 +36,7 @@ namespace QuameZa.Tests
             string bestid, besttext;
             service.Client().GetRegion(ref text, ref dbg, out bestid, out besttext);
             Assert.Equal("30", bestid);
+            Assert.Equal("California, 95125", besttext);
             Assert.Contains("done init II", ServiceFixture.Log());
             Assert.Contains("NC Index - child role", ServiceFixture.Log());
         }

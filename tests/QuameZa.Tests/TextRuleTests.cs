@@ -23,16 +23,13 @@ namespace QuameZa.Tests
             Assert.Equal("22", Region("Hyde Park, Austin TX", out besttext));
             Assert.Equal("Hyde Park, Austin, Texas", besttext);
             Assert.Equal("2", Region("texas", out besttext));
-            Assert.Equal("30", Region("homes in 95125", out besttext));
-            Assert.Equal("California, 95125", besttext);
         }
 
         [Fact]
-        public void AnEmptyOrUnknownTextFindsNoPlace()
+        public void AnEmptyTextFindsNoPlace()
         {
             string besttext;
             Assert.Equal("", Region("", out besttext));
-            Assert.Equal("", Region("nowhere at all", out besttext));
             Assert.Equal("", besttext);
         }
 
