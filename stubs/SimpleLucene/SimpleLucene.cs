@@ -64,13 +64,8 @@ namespace SimpleLucene.Impl
 
         public DirectoryIndexWriter(DirectoryInfo directory, bool recreateIndex)
         {
-            Location = FullPath(directory);
+            Location = directory.FullName;
             Writer = new IndexWriter(FSDirectory.Open(new FileInfo(Location)), new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_CURRENT), recreateIndex, IndexWriter.MaxFieldLength.UNLIMITED);
-        }
-
-        internal static string FullPath(DirectoryInfo directory)
-        {
-            return Path.GetFullPath(directory.FullName).TrimEnd(Path.DirectorySeparatorChar);
         }
     }
 
@@ -225,7 +220,7 @@ namespace SimpleLucene.IndexManagement
         /// <summary>The service already writing to the options' index location, or null.</summary>
         public static IIndexService WithOptions(this IEnumerable<IIndexService> services, IndexOptions options)
         {
-            var location = DirectoryIndexWriter.FullPath(options.IndexLocation.GetDirectory());
+            var location = options.IndexLocation.GetDirectory().FullName;
             return services.FirstOrDefault(service => service.Location == location);
         }
     }
