@@ -153,8 +153,6 @@ namespace QuameZa.Tests
             Assert.True(MasterLoop().Join(10000));
             Sync.Exec("UPDATE listing SET description = 'Craftsman bungalow, new roof', updated = '2026-12-01 11:00:00' WHERE id = 301");
             Sync.Exec("UPDATE listing SET active = 0, updated = '2026-12-01 11:00:00' WHERE id = 302");
-            // The ids of the last pass are left out of the next one, so the changes come in on the second pass.
-            Updater.Update();
             Updater.Update();
 
             foreach (var index in new[] { "NY_active", "all_active" })
@@ -171,6 +169,27 @@ namespace QuameZa.Tests
             Assert.Equal(new[] { "301" }, Ids(package, "update"));
             Assert.Equal(new[] { "302" }, Ids(package, "delete"));
             Assert.Equal(new[] { "302" }, Ids(package, "add"));
+        }
+
+        [Fact]
+        public void Job08_Rule_SyncPointLeavesOutOnlyTheRowsHandledAtIt()
+        {
+            Sync.Listing(305, 3, 1, "Brownstone with garden", "2026-12-01 12:00:00");
+            Sync.Listing(306, 3, 1, "Studio near the park", "2026-12-01 12:00:00");
+            Updater.Update();
+            // 305 changes after its pass and a newer row comes in: both are read, 306 at the old sync point is not.
+            Sync.Exec("UPDATE listing SET description = 'Brownstone, price cut', updated = '2026-12-01 12:00:10' WHERE id = 305");
+            Sync.Listing(307, 3, 1, "Loft with terrace", "2026-12-01 12:00:12");
+            Updater.Update();
+
+            Assert.Equal("Brownstone, price cut", Sync.Value(Sync.Master + "all_active", "305", "description"));
+            Assert.Equal(1, Sync.Count(Sync.Master + "all_active", "307"));
+            Assert.EndsWith("Rowcount:2", File.ReadAllText("syncstate.txt"));
+
+            // A pass with no change keeps the ids at the sync point, so the pass after it reads nothing either.
+            Updater.Update();
+            Updater.Update();
+            Assert.EndsWith("Rowcount:0", File.ReadAllText("syncstate.txt"));
         }
 
         [Fact]
