@@ -96,14 +96,14 @@ namespace QuameZa
 				binding.SendTimeout = new TimeSpan(1, 0, 0, 0);
 				if (binding.ReliableSession != null)
 					binding.ReliableSession.InactivityTimeout = new TimeSpan(1, 0, 0, 0);
-				binding.MaxReceivedMessageSize = int.MaxValue;
+				binding.MaxReceivedMessageSize = 1048576;
 				binding.ReaderQuotas = new XmlDictionaryReaderQuotas()
 				{
-					MaxStringContentLength = int.MaxValue, 
-					MaxDepth = int.MaxValue,
-					MaxBytesPerRead = int.MaxValue,
-					MaxNameTableCharCount = int.MaxValue,
-					MaxArrayLength = int.MaxValue
+					MaxStringContentLength = 1048576, 
+					MaxDepth = 32,
+					MaxBytesPerRead = 4096,
+					MaxNameTableCharCount = 16384,
+					MaxArrayLength = 1048576
 				};
 				binding.Security.Transport.ProtectionLevel = System.Net.Security.ProtectionLevel.None;
 
@@ -112,9 +112,9 @@ namespace QuameZa
 
 				serviceHost.AddServiceEndpoint(typeof(NCKO.IQuameZa), binding, System.Configuration.ConfigurationManager.AppSettings["NCTCPLogicURIBase"]);
 
+				InitServer();
 				serviceHost.Open();
 				System.Diagnostics.EventLog.WriteEntry("Application Error", "NC Index On", System.Diagnostics.EventLogEntryType.Error);
-				new Thread(new ThreadStart(InitServer)).Start();
 				if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + @"/SyncModeTargets.txt"))
 				{
 					System.Diagnostics.EventLog.WriteEntry("Application Error", "NC Index - child role", System.Diagnostics.EventLogEntryType.Error);
@@ -285,6 +285,7 @@ namespace QuameZa
 
 
 					}
+					reader.Close();
 
 
 
@@ -320,6 +321,7 @@ namespace QuameZa
 							RegionZips.Add(zip, id);
 						}
 					}
+					reader.Close();
 
 
 					#region language
@@ -361,7 +363,8 @@ namespace QuameZa
 					path = AppDomain.CurrentDomain.BaseDirectory + @"/retermsdescs.txt";
 					termstemp = System.IO.File.ReadAllLines(path);
 					string stored = "";
-					foreach (var etemp in termstemp)
+					// An entry is added when the next one starts; the ":\t" line at the end hands on the last one.
+					foreach (var etemp in termstemp.Concat(new[] { ":\t" }))
 					{
 						var temp = etemp;
 						if (stored.Contains(":\t") && temp.Contains(":\t"))
@@ -623,12 +626,14 @@ namespace QuameZa
                             {
                                 if (searchtype == "property")
                                 {
-                                    if (PropertyTypes.ContainsKey(filtr))
+                                    string field = "listing_type";
+                                    if (PropertyTypes.ContainsKey(filtr.ToLower()))
                                     {
-                                        filtr = PropertyTypes[filtr];
+                                        filtr = PropertyTypes[filtr.ToLower()];
+                                        field = "listing_type_id";
                                     }
-                                    dbg += "<br/>listing_type:" + filtr + " (must)";
-                                    QueryParser qp = new QueryParser("listing_type", analyzer);
+                                    dbg += "<br/>" + field + ":" + filtr + " (must)";
+                                    QueryParser qp = new QueryParser(field, analyzer);
                                     Query query2 = qp.Parse(filtr);
                                     boolquery.Add(query2, BooleanClause.Occur.MUST);
                                     hasfilter = true;
@@ -753,12 +758,12 @@ namespace QuameZa
             wholemeta.Columns.Add("fromhits");
             wholemeta.Columns.Add("tohits");
 
-            meta.Add(totalhits, dbg, fromhits, tohits);
-
             fromhits = (page - 1) * perpage;
             if (!(fromhits < hits.Length))
                 fromhits = Math.Max(hits.Length - perpage, 0);
             tohits = fromhits + perpage;
+
+            meta.Add(totalhits, dbg, fromhits, tohits);
 
             DataTable whole = new DataTable();
             DataRowCollection rows;
@@ -812,6 +817,7 @@ namespace QuameZa
                 row["fields"] = sb.ToString();
 
             }
+            ((IndexSearcher)searcher).GetIndexReader().Close();
             return ds;
 
         }
@@ -946,9 +952,9 @@ namespace QuameZa
 
             }
 
+            lock (SearchersQueus)
             if (SearchersQueus.ContainsKey(choice) && SearchersQueus[choice].Count > 0)
             {
-                lock (choice)
                     if (SearchersQueus[choice].Count > 0)
                     {
                         searcher = SearchersQueus[choice].Dequeue();
@@ -1116,6 +1122,7 @@ namespace QuameZa
                             {
                                 if (key != "active")
                                 {
+                                    boolquery.Add(new QueryParser(key, analyzer).Parse("\"" + filtr + "\""), BooleanClause.Occur.MUST);
                                     dbg += "<br/>" + key + ":\"" + filtr + "\" (must arbitary)";
                                 }
                             }
@@ -1235,9 +1242,12 @@ namespace QuameZa
 
             wholemeta.Rows.Add(totalhits.ToString(), dbg, fromhits.ToString(), tohits.ToString());
 
-            if (!SearchersQueus.ContainsKey(choice))
-                SearchersQueus.Add(choice, new Queue<Searcher>());
-            SearchersQueus[choice].Enqueue(searcher);
+            lock (SearchersQueus)
+            {
+                if (!SearchersQueus.ContainsKey(choice))
+                    SearchersQueus.Add(choice, new Queue<Searcher>());
+                SearchersQueus[choice].Enqueue(searcher);
+            }
             return ds;
 
         }
@@ -1742,14 +1752,14 @@ namespace QuameZa
                                 switch (type)
                                 {
                                     case "3":
-                                        states.Add(size + "\t" + id + "\t" + precheck, d);
+                                        states[size + "\t" + id + "\t" + precheck] = d;
                                         break;
                                     case "4":
-                                        cities.Add(size + "\t" + id + "\t" + precheck, d);
+                                        cities[size + "\t" + id + "\t" + precheck] = d;
                                         break;
 
                                     case "5":
-                                        nhs.Add(size + "\t" + id + "\t" + precheck, d);
+                                        nhs[size + "\t" + id + "\t" + precheck] = d;
                                         break;
 
                                 }

@@ -128,9 +128,17 @@ namespace Lucene.Net.Search
 
     public class IndexSearcher : Searcher
     {
+        readonly IndexReader reader;
+
         public IndexSearcher(IndexReader reader)
         {
+            this.reader = reader;
             Inner = new S48.IndexSearcher(reader.Inner);
+        }
+
+        public IndexReader GetIndexReader()
+        {
+            return reader;
         }
     }
 

@@ -58,6 +58,7 @@ namespace QuameZa.Tests
             Assert.Equal(new[] { "103", "101", "102" }, Ids("", F("regionid", "1", "listing_type", "residential")));
             Assert.Equal(new[] { "102" }, Ids("", F("regionid", "1", "id", "102")));
             Assert.Equal(new[] { "103", "101" }, Ids("", F("regionid", "1", "regiontext", "san jose")));
+            Assert.Equal(new[] { "101" }, Ids("", F("regionid", "1", "listing_type_id", "2")));
         }
 
         [Fact]
@@ -69,6 +70,40 @@ namespace QuameZa.Tests
             Assert.Equal("1", last.Tables["meta"].Rows[0]["fromhits"]);
             Assert.Equal(2, last.Tables["results"].Rows.Count);
             Assert.Equal("3", last.Tables["meta"].Rows[0]["totalHits"]);
+        }
+
+        [Fact]
+        public void ConcurrentSearchesEachGetTheirResults()
+        {
+            var counts = new System.Collections.Concurrent.ConcurrentBag<int>();
+            var threads = Enumerable.Range(0, 8).Select(n => new System.Threading.Thread(() =>
+            {
+                for (int i = 0; i < 500; i++)
+                {
+                    try
+                    {
+                        var ds = IndexManager.Search("property", "", F("regionid", "1"), "price", "asc", 1, 10);
+                        counts.Add(ds == null ? 0 : ds.Tables["results"].Rows.Count);
+                    }
+                    catch (Exception)
+                    {
+                        counts.Add(-1);
+                    }
+                }
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            Assert.All(counts, count => Assert.Equal(3, count));
+        }
+
+        [Fact]
+        public void OldSearchLeavesNoIndexOpen()
+        {
+            Func<int> mapped = () => System.IO.File.ReadAllLines("/proc/self/maps").Count(line => line.Contains("/CA_active/"));
+            var before = mapped();
+            for (int i = 0; i < 10; i++)
+                IndexManager.OldSearch("property", "", F("regionid", "1"), "", "", 1, 10);
+            Assert.InRange(mapped(), 0, before);
         }
 
         [Fact]

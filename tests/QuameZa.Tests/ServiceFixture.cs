@@ -76,7 +76,8 @@ namespace QuameZa.Tests
 
         public static string Log()
         {
-            return string.Join("\n", Directory.GetFiles(LogDir, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
+            return string.Join("\n", Directory.GetFiles(LogDir, "*.log", SearchOption.AllDirectories)
+                .OrderBy(file => int.Parse(Path.GetFileNameWithoutExtension(file))).Select(File.ReadAllText));
         }
 
         public static void WaitFor(Func<bool> done, int seconds = 60)

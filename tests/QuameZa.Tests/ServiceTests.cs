@@ -37,8 +37,9 @@ namespace QuameZa.Tests
             service.Client().GetRegion(ref text, ref dbg, out bestid, out besttext);
             Assert.Equal("30", bestid);
             Assert.Equal("California, 95125", besttext);
-            Assert.Contains("done init II", ServiceFixture.Log());
             Assert.Contains("NC Index - child role", ServiceFixture.Log());
+            // The endpoint opens only once the region and term files are loaded.
+            Assert.InRange(ServiceFixture.Log().IndexOf("done init II"), 0, ServiceFixture.Log().IndexOf("NC Index On"));
         }
 
         [Fact]

@@ -23,6 +23,7 @@ namespace QuameZa.Tests
             Assert.Equal("22", Region("Hyde Park, Austin TX", out besttext));
             Assert.Equal("Hyde Park, Austin, Texas", besttext);
             Assert.Equal("2", Region("texas", out besttext));
+            Assert.Equal("10", Region("Homes in San Jose. Condos in San Jose", out besttext));
         }
 
         [Fact]
