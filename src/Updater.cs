@@ -72,6 +72,9 @@ namespace QuameZa
                 int ubd = 0;
                 do
                 {
+                    MySqlConnection cc = null;
+                    var passTime = syncTime;
+                    var passReindexed = reindexed.ToString();
                     try
                     {
                         DateTime now = DateTime.Now;
@@ -79,7 +82,6 @@ namespace QuameZa
                         // a fresh session; the session-level isolation setting in the query
                         // applies only to that pass.
                         string ce = System.Configuration.ConfigurationManager.AppSettings["IndexDBConnection"];
-                        MySqlConnection cc = null;
                         cc = new MySqlConnection(ce);
                         cc.Open();
                         var reindexedIds = reindexed.ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(idValue => idValue.Trim()).ToArray();
@@ -228,6 +230,7 @@ namespace QuameZa
                                     wr.Flush();
                                     wr.Optimize();
                                     wr.Close();
+                                    rd.Close();
                                     fdirectorys.Add(key, d);
                                     Log("created index:" + key + "<br/>");
                                 }
@@ -318,16 +321,17 @@ namespace QuameZa
                         now = DateTime.Now;
 
                         // New listings are added in one batch per index after the read loop. A
-                        // failing batch is retried every 5 seconds without limit, so a persistent
-                        // error stops this pass here.
+                        // failing batch is retried every 5 seconds until it is written or stop is
+                        // set, which fails the pass.
                         foreach (var list in fullIndex) 
                         {
-                            var writer = new DirectoryIndexWriter(new DirectoryInfo(list.Key), false);
                             var doingIndexBatch = false;
                             while (!doingIndexBatch)
                             {
                                 try
                                 {
+                                    // Disposing the service closes the writer, so each attempt opens its own.
+                                    var writer = new DirectoryIndexWriter(new DirectoryInfo(list.Key), false);
                                     using (var index = new IndexService(writer))
                                     {
                                         var result = index.IndexEntities(list.Value, new IndexDefinition());
@@ -337,6 +341,8 @@ namespace QuameZa
                                 catch (Exception ec)
                                 {
                                     NCKO.StatUtil.HandleException(ec);
+                                    if (stop)
+                                        throw;
                                     System.Threading.Thread.Sleep(5000);
                                 }
                             }
@@ -349,26 +355,33 @@ namespace QuameZa
                         // Queued updates and deletes run after the batch inserts and reuse one
                         // service per index location. Disposing them below is the step that
                         // commits the writes.
-                        while (IndexQueue.Instance.TryDequeue(out task))
+                        try
                         {
-                            var service = services.WithOptions(task.IndexOptions);
-
-                            if (service == null)
+                            while (IndexQueue.Instance.TryDequeue(out task))
                             {
-                                service = new IndexService(new DirectoryIndexWriter(task.IndexOptions.IndexLocation.GetDirectory(), task.IndexOptions.RecreateIndex));
+                                var service = services.WithOptions(task.IndexOptions);
 
-                                services.Add(service);
+                                if (service == null)
+                                {
+                                    service = new IndexService(new DirectoryIndexWriter(task.IndexOptions.IndexLocation.GetDirectory(), task.IndexOptions.RecreateIndex));
+
+                                    services.Add(service);
+                                }
+
+                                task.Execute(service);
+                                Log("executed:" + task.ToString() + " on " + service.ToString() + "<br/>");
                             }
 
-                            task.Execute(service);
-                            Log("executed:" + task.ToString() + " on " + service.ToString() + "<br/>");
+                            stats += "updated listings ms:" + DateTime.Now.Subtract(now).TotalMilliseconds + "\r\n";
+                            now = DateTime.Now;
                         }
-
-                        stats += "updated listings ms:" + DateTime.Now.Subtract(now).TotalMilliseconds + "\r\n";
-                        now = DateTime.Now;
-                        foreach (var service in services)
+                        finally
                         {
-                            service.Dispose();
+                            // A task that throws still releases the writers, so later passes can open them.
+                            foreach (var service in services)
+                            {
+                                service.Dispose();
+                            }
                         }
                         stats += "disposed ms:" + DateTime.Now.Subtract(now).TotalMilliseconds + "\r\n";
 
@@ -385,9 +398,9 @@ namespace QuameZa
                             {
                                 System.IO.Directory.CreateDirectory(dir);
                             }
-                            // The file name is a timestamp plus milliseconds, so names sort
-                            // roughly oldest first; the mirror side takes the lowest name.
-                            ds.WriteXml(dir + "/" + DateTime.Now.ToString("yyyyMMddHHmmss") + DateTime.Now.Millisecond + ".txt");
+                            // The file name is a timestamp with milliseconds, so names sort oldest
+                            // first; the mirror side takes the lowest name.
+                            ds.WriteXml(dir + "/" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".txt");
                         } 
 
                         // The sync point is saved only after the indexes and packages are written.
@@ -408,6 +421,15 @@ namespace QuameZa
                     catch (Exception ex)
                     {
                         NCKO.StatUtil.HandleException(ex);
+                        // A failed pass leaves the sync point where the pass found it.
+                        syncTime = passTime;
+                        reindexed.Clear().Append(passReindexed);
+                    }
+                    finally
+                    {
+                        // Closing the connection closes its reader too, also when the pass fails.
+                        if (cc != null)
+                            cc.Close();
                     }
                 }
                 while (!stop);
@@ -488,7 +510,7 @@ namespace QuameZa
                         // New-credentials logon: the supplied account is used only for remote
                         // access, and local access keeps the current identity. The token is needed
                         // for each share access below.
-                        bool returnValue = Updater.LogonUser("administrator", "FILESERVER", "<password>", Updater.LOGON32_LOGON_NEW_CREDENTIALS,
+                        bool returnValue = Updater.LogonUser("administrator", "FILESERVER", System.Configuration.ConfigurationManager.AppSettings["FileServerPassword"], Updater.LOGON32_LOGON_NEW_CREDENTIALS,
                                                  Updater.LOGON32_PROVIDER_DEFAULT, ref p);
                         WindowsIdentity newId = new WindowsIdentity(p);
                         WindowsImpersonationContext impersonatedUser = newId.Impersonate();
@@ -524,7 +546,7 @@ namespace QuameZa
                             var file = files.OrderBy(pn => pn).First();
 
                             var ds = new DataSet();
-                            Updater.LogonUser("administrator", "FILESERVER", "<password>", Updater.LOGON32_LOGON_NEW_CREDENTIALS,
+                            Updater.LogonUser("administrator", "FILESERVER", System.Configuration.ConfigurationManager.AppSettings["FileServerPassword"], Updater.LOGON32_LOGON_NEW_CREDENTIALS,
                                                  Updater.LOGON32_PROVIDER_DEFAULT, ref p);
                             newId = new WindowsIdentity(p);
                             impersonatedUser = newId.Impersonate();
@@ -645,12 +667,13 @@ namespace QuameZa
                             {
                                 // An index the adds create is known to the updates and deletes of later packages.
                                 fdirectorys[Path.GetFileName(list.Key)] = FSDirectory.Open(new FileInfo(list.Key));
-                                var writer = new DirectoryIndexWriter(new DirectoryInfo(list.Key), false);
                                 var doingIndexBatch = false;
                                 while (!doingIndexBatch)
                                 {
                                     try
                                     {
+                                        // Disposing the service closes the writer, so each attempt opens its own.
+                                        var writer = new DirectoryIndexWriter(new DirectoryInfo(list.Key), false);
                                         using (var index = new IndexService(writer))
                                         {
                                             var result = index.IndexEntities(list.Value, new IndexDefinition());
@@ -660,6 +683,8 @@ namespace QuameZa
                                     catch (Exception ec)
                                     {
                                         NCKO.StatUtil.HandleException(ec);
+                                        if (stop)
+                                            throw;
                                         System.Threading.Thread.Sleep(5000);
                                     }
                                 }
@@ -671,34 +696,41 @@ namespace QuameZa
                             var services = new HashSet<IIndexService>();
 
 
-                            while (IndexQueue.Instance.TryDequeue(out task))
+                            try
                             {
-
-                                var service = services.WithOptions(task.IndexOptions);
-
-                                if (service == null)
+                                while (IndexQueue.Instance.TryDequeue(out task))
                                 {
-                                    service = new IndexService(new DirectoryIndexWriter(task.IndexOptions.IndexLocation.GetDirectory(), task.IndexOptions.RecreateIndex));
 
-                                    services.Add(service);
+                                    var service = services.WithOptions(task.IndexOptions);
+
+                                    if (service == null)
+                                    {
+                                        service = new IndexService(new DirectoryIndexWriter(task.IndexOptions.IndexLocation.GetDirectory(), task.IndexOptions.RecreateIndex));
+
+                                        services.Add(service);
+                                    }
+
+                                    task.Execute(service);
+                                    Log("executed:" + task.ToString() + " on " + service.ToString() + "<br/>");
                                 }
 
-                                task.Execute(service);
-                                Log("executed:" + task.ToString() + " on " + service.ToString() + "<br/>");
+                                stats += "updated listings ms:" + DateTime.Now.Subtract(now).TotalMilliseconds + "\r\n";
+                                now = DateTime.Now;
                             }
-
-                            stats += "updated listings ms:" + DateTime.Now.Subtract(now).TotalMilliseconds + "\r\n";
-                            now = DateTime.Now;
-                            foreach (var service in services)
+                            finally
                             {
-                                service.Dispose();
+                                // A task that throws still releases the writers, so later passes can open them.
+                                foreach (var service in services)
+                                {
+                                    service.Dispose();
+                                }
                             }
                             stats += "disposed ms:" + DateTime.Now.Subtract(now).TotalMilliseconds + "\r\n";
 
 
                             File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "/syncstate.txt", "\r\n\r\n\r\n" + stats + "\r\n\r\nRowcount:" + rowcount);
 
-                            Updater.LogonUser("administrator", "FILESERVER", "<password>", Updater.LOGON32_LOGON_NEW_CREDENTIALS,
+                            Updater.LogonUser("administrator", "FILESERVER", System.Configuration.ConfigurationManager.AppSettings["FileServerPassword"], Updater.LOGON32_LOGON_NEW_CREDENTIALS,
                                                  Updater.LOGON32_PROVIDER_DEFAULT, ref p);
                             newId = new WindowsIdentity(p);
                             impersonatedUser = newId.Impersonate();

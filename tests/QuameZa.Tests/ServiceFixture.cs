@@ -99,7 +99,7 @@ namespace QuameZa.Tests
             };
         }
 
-        static void AddListings(string index, params Dictionary<string, string>[] rows)
+        public static void AddListings(string index, params Dictionary<string, string>[] rows)
         {
             using (var service = new IndexService(new DirectoryIndexWriter(new DirectoryInfo(index), true)))
                 service.IndexEntities(rows, new Updater.IndexDefinition());

@@ -194,6 +194,30 @@ namespace QuameZa.Tests
         }
 
         [Fact]
+        public void Job08_Rule_TheRowsOfAFailedPassComeAgainAndItsConnectionCloses()
+        {
+            // A state folder that holds no index makes a pass fail while it reads its rows. The passes run on a thread
+            // of their own, as in the service: on the test's thread the connection would join a WCF call's transaction.
+            Directory.CreateDirectory(Sync.Master + "TX_active");
+            Sync.Listing(308, 2, 1, "Ranch with a barn", "2026-12-01 13:00:00");
+            var connections = Sync.Connections();
+            var pass = new Thread(Updater.Update);
+            pass.Start();
+            pass.Join();
+            Assert.Equal(connections, Sync.Connections());
+
+            Updater.stop = false;
+            var loop = new Thread(Updater.Update);
+            loop.Start();
+            Thread.Sleep(1000);
+            ServiceFixture.AddListings(Sync.Master + "TX_active");
+            Thread.Sleep(2000);
+            Updater.stop = true;
+            Assert.True(loop.Join(5000));
+            Assert.Equal(1, Sync.Count(Sync.Master + "all_active", "308"));
+        }
+
+        [Fact]
         public void Job09_MirrorApply()
         {
             foreach (var package in Directory.GetFiles(Sync.Master + Sync.Target))

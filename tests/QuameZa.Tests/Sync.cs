@@ -29,6 +29,15 @@ namespace QuameZa.Tests
             }
         }
 
+        public static long Connections()
+        {
+            using (var connection = new MySqlConnection(ConfigurationManager.AppSettings["IndexDBConnection"] + ";AutoEnlist=false"))
+            {
+                connection.Open();
+                return (long)new MySqlCommand("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE USER = 'indexuser'", connection).ExecuteScalar();
+            }
+        }
+
         public static void Reset()
         {
             foreach (var table in new[] { "listing", "region", "region_zip", "listing_type", "agent", "office" })
