@@ -955,11 +955,11 @@ namespace QuameZa
             lock (SearchersQueus)
             if (SearchersQueus.ContainsKey(choice) && SearchersQueus[choice].Count > 0)
             {
-                    if (SearchersQueus[choice].Count > 0)
-                    {
-                        searcher = SearchersQueus[choice].Dequeue();
-                        dbg += "searcher from pool: " + choice + " (active:" + active + ", stateid:" + zipstateid + ", pool: " + SearchersQueus[choice].Count + ")<br/>";
-                    }
+                if (SearchersQueus[choice].Count > 0)
+                {
+                    searcher = SearchersQueus[choice].Dequeue();
+                    dbg += "searcher from pool: " + choice + " (active:" + active + ", stateid:" + zipstateid + ", pool: " + SearchersQueus[choice].Count + ")<br/>";
+                }
                 
             }
             else
