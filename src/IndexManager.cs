@@ -1122,7 +1122,9 @@ namespace QuameZa
                             {
                                 if (key != "active")
                                 {
-                                    boolquery.Add(new QueryParser(key, analyzer).Parse("\"" + filtr + "\""), BooleanClause.Occur.MUST);
+                                    // The region keys are matched through regionid above.
+                                    if (!new[] { "region_id", "region_zip_id", "region_city_id", "region_neighborhood_id" }.Contains(lkey))
+                                        boolquery.Add(new QueryParser(key, analyzer).Parse("\"" + filtr + "\""), BooleanClause.Occur.MUST);
                                     dbg += "<br/>" + key + ":\"" + filtr + "\" (must arbitary)";
                                 }
                             }

@@ -33,6 +33,7 @@ namespace QuameZa.Tests
         {
             Assert.Equal(new[] { "103", "101", "102" }, Ids("", F("regionid", "1")));
             Assert.Equal(new[] { "102" }, Ids("", F("region_city_id", "11")));
+            Assert.Equal(new[] { "103", "101", "102" }, Ids("", F("region_id", "1")));
             Assert.Equal(new[] { "201", "103" }, Ids("pool", F()));
         }
 
