@@ -338,21 +338,18 @@ namespace QuameZa
 				
 					forcedincludesNoDesc.AddRange(luxnums);
 
-					foreach (string eforced in saf)
+					foreach (string forced in saf)
 					{
-						string forced = eforced;
 						lforcedincludes.Add(forced, "");
 						lforcedincludes.Add(forced + "s", "");
 					}
 
 					string path = AppDomain.CurrentDomain.BaseDirectory + @"/reterms.txt";
 					string[] termstemp = System.IO.File.ReadAllLines(path);
-					foreach (var etemp in termstemp)
+					foreach (var forced in termstemp)
 					{
-						var temp = etemp;
-						if (!string.IsNullOrEmpty(temp))
+						if (!string.IsNullOrEmpty(forced))
 						{
-							string forced = temp;
 							if (!lforcedincludes.ContainsKey(forced.ToLower()))
 								lforcedincludes.Add(forced.ToLower(), "");
 							if (!lforcedincludes.ContainsKey(forced.ToLower() + "s"))
@@ -364,9 +361,8 @@ namespace QuameZa
 					termstemp = System.IO.File.ReadAllLines(path);
 					string stored = "";
 					// An entry is added when the next one starts; the ":\t" line at the end hands on the last one.
-					foreach (var etemp in termstemp.Concat(new[] { ":\t" }))
+					foreach (var temp in termstemp.Concat(new[] { ":\t" }))
 					{
-						var temp = etemp;
 						if (stored.Contains(":\t") && temp.Contains(":\t"))
 						{
 							string[] items = stored.Split(new string[] { ":\t" }, System.StringSplitOptions.None);
@@ -410,9 +406,8 @@ namespace QuameZa
 					stringnums.AddRange(new string[] { "sun", "mon", "thu", "thr", "wen", "fri", "sat", "one", "two", "three", "four", "five", "six", "seven", "eight", "nine", "ten", "jan", "feb", "mar", "apr", "may", "jun", "jul", "aug", "sep", "oct", "nov", "dec", "january", "february", "march", "april", "june", "july", "august", "september", "october", "november", "december", });
 
 
-					foreach (string easd in sas)
+					foreach (string asd in sas)
 					{
-						string asd = easd;
 						allowdsingle.Add(asd + "s");
 					}
 
@@ -595,8 +590,7 @@ namespace QuameZa
                             {
                                 if (filtr.Contains("_"))
                                 {
-                                    string temp = filtr.Split('_')[1];
-                                    filtr = temp;
+                                    filtr = filtr.Split('_')[1];
                                 }
 
                                 dbg += "<br/>regionid:" + filtr + " (must)";
@@ -791,9 +785,9 @@ namespace QuameZa
                 row["relevancy"] = hits[m].score;
 
                 var sb = new System.Text.StringBuilder();
-                for (int s = 0; s < doc.GetFields().Count; s++)
+                for (int s = 0; s < fields.Count; s++)
                 {
-                    var f = ((Field)fields[s]);
+                    var f = (Field)fields[s];
                     if (m >= tohits)
                         continue;
 
@@ -807,7 +801,7 @@ namespace QuameZa
                         sb.Append(price);
                     }
                     else
-                        sb.Append(((Field)fields[s]).StringValue().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "&lsquo;")
+                        sb.Append(f.StringValue().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "&lsquo;")
                             .Replace("\r\n", "<br/>").Replace("\\r\\n", "<br/>").Replace("\n", "<br/>").Replace("\r", "<br/>")
                             );
                     sb.Append("\"");
@@ -1028,8 +1022,7 @@ namespace QuameZa
                             {
                                 if (filtr.Contains("_"))
                                 {
-                                    string temp = filtr.Split('_')[1];
-                                    filtr = temp;
+                                    filtr = filtr.Split('_')[1];
                                 }
 
                                 dbg += "<br/>regionid:" + filtr + " (must)";
@@ -1037,8 +1030,6 @@ namespace QuameZa
                             }
                             else if (lkey == "regiontext")
                             {
-
-                                string regex = filtr.Replace(",", " ");
 
                                 filtr = "\"" + filtr.Replace(",", "") + "\"~999";
                                 boolquery.Add(new QueryParser("regiontext", analyzer).Parse(filtr), BooleanClause.Occur.MUST);
@@ -1063,9 +1054,8 @@ namespace QuameZa
                                             var myprop = urprop;
                                             if (PropertyTypes.ContainsKey(myprop))
                                                 myprop = PropertyTypes[myprop];
-                                            string liststr = myprop;
-                                            bq.Add(new TermQuery(new Term("listing_type_id", liststr)), BooleanClause.Occur.SHOULD);
-                                            dbg += "<br/>listing_type_id:" + liststr + " (or - must converted)";
+                                            bq.Add(new TermQuery(new Term("listing_type_id", myprop)), BooleanClause.Occur.SHOULD);
+                                            dbg += "<br/>listing_type_id:" + myprop + " (or - must converted)";
                                         }
                                         boolquery.Add(bq, BooleanClause.Occur.MUST);
                                     }
@@ -1212,9 +1202,9 @@ namespace QuameZa
                 
                 
                 sb.Clear();
-                for (int s = 0; s < doc.GetFields().Count; s++)
+                for (int s = 0; s < fields.Count; s++)
                 {
-                    var f = ((Field)fields[s]);
+                    var f = (Field)fields[s];
                     if (m >= tohits)
                         continue;
 
@@ -1224,13 +1214,13 @@ namespace QuameZa
                     if (f.Name() == "price")
                     {
 
-                        if (double.TryParse(((Field)fields[s]).StringValue(), out seed))
+                        if (double.TryParse(f.StringValue(), out seed))
                             sb.Append(seed);
                         else
                             sb.Append(0);
                     }
                     else
-                        sb.Append(((Field)fields[s]).StringValue().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "&lsquo;")
+                        sb.Append(f.StringValue().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "&lsquo;")
                             .Replace("\r\n", "<br/>").Replace("\\r\\n", "<br/>").Replace("\n", "<br/>").Replace("\r", "<br/>")
                             );
                     sb.Append("\"");
@@ -1375,9 +1365,6 @@ namespace QuameZa
                     var include = word.ToLower().EndsWith("ing") || wordlinks.Contains(word.ToLower());
                     var forced = forcedincludes.Keys.Contains(word.ToLower().Split("/\\+-.1234567890,.?><=_!@#$%^&*()`~".ToCharArray())[0]);
 
-                    var backup = word;
-
-
 
                     if (word.Contains("[comma]") && !numere && l <= len)
                     {
@@ -1419,7 +1406,7 @@ namespace QuameZa
                             if (lasquoted != "")
                                 if (word.Contains(lasquoted))
                                     lasquoted = "";
-                            store = store + " " + backup;
+                            store = store + " " + word;
                             store = store.Trim();
                             l++;
                             totallen++;
@@ -1428,11 +1415,11 @@ namespace QuameZa
 
                             
                         }
-                        else if ((include || backup.Trim() == "." || wordcount > 250000 - (totallen * 30000) && store.Trim() != "") && l <= len)
+                        else if ((include || word.Trim() == "." || wordcount > 250000 - (totallen * 30000) && store.Trim() != "") && l <= len)
                         {
                             if (wordcount < 20000)
                             {
-                                store = store + " " + backup;
+                                store = store + " " + word;
                                 store = store.Trim();
                                 l++;
                                 totallen++;
@@ -1456,7 +1443,7 @@ namespace QuameZa
                         {
                             if (word == "close" || word == "each")
                             {
-                                store = store + " " + backup;
+                                store = store + " " + word;
                                 store = store.Trim();
                                 l++;
                                 totallen++;
@@ -1513,9 +1500,9 @@ namespace QuameZa
                     }
                     else
                     {
-                        if ((l > 0 || backup.Contains("[space]") || backup.Contains("[min]")) && l <= len)
+                        if ((l > 0 || word.Contains("[space]") || word.Contains("[min]")) && l <= len)
                         {
-                            store = store + " " + backup;
+                            store = store + " " + word;
                             l++;
                             totallen++;
                         }
@@ -1544,9 +1531,8 @@ namespace QuameZa
             }
 
             Dictionary<string, int> tmpkeys2 = new Dictionary<string, int>();
-            foreach (KeyValuePair<string, int> k in keys)
+            foreach (KeyValuePair<string, int> pk in keys)
             {
-                var pk = k;
                 var newkey = pk.Key;
 
                 bool naga = false;
@@ -1746,8 +1732,6 @@ namespace QuameZa
                             {
                                 var id = d.Key;
                                 var type = d.Value["type"];
-                                var parent = d.Value["parent"];
-
 
                                 var size = d.Value["size"];
 
@@ -1785,9 +1769,8 @@ namespace QuameZa
             string electtext = "";
 
 
-            foreach (KeyValuePair<string, KeyValuePair<string, Dictionary<string, string>>> s in states)
+            foreach (KeyValuePair<string, KeyValuePair<string, Dictionary<string, string>>> item in states)
             {
-                var item = s;
 
                 var splitcheck = RegionsById[item.Value.Key].Split(' ').Length;
                 if (selectedstate == "" || splitcheck > electtext.Split(' ').Length)
@@ -1797,7 +1780,7 @@ namespace QuameZa
                 }
                 if (ret.Count > 100)
                     break;
-                ret.Add("state: " + s.Key, 0);
+                ret.Add("state: " + item.Key, 0);
             }
 
             var citycheck = new List<string>();
@@ -1805,9 +1788,8 @@ namespace QuameZa
             var selectedstateabb_abovecity = "";
             var selectedstateabb2_abovecity = "";
             
-            foreach (KeyValuePair<string, KeyValuePair<string, Dictionary<string, string>>> c in cities)
+            foreach (KeyValuePair<string, KeyValuePair<string, Dictionary<string, string>>> item in cities)
             {
-                var item = c;
                 var secheck = RegionsById[item.Value.Key];
                 var splitcheck = secheck.Split(' ').Length;
 
@@ -1835,7 +1817,7 @@ namespace QuameZa
 
                 if (ret.Count > 100)
                     break;
-                ret.Add("city: " + c.Key, 0);
+                ret.Add("city: " + item.Key, 0);
             }
 
             if (selectedstateabb_abovecity != "")
@@ -1848,9 +1830,8 @@ namespace QuameZa
             var nhcheck = new List<string>();
 
             var nhchecksize = 999999;
-            foreach (KeyValuePair<string, KeyValuePair<string, Dictionary<string, string>>> n in nhs)
+            foreach (KeyValuePair<string, KeyValuePair<string, Dictionary<string, string>>> item in nhs)
             {
-                var item = n;
 
 
 
@@ -1886,7 +1867,7 @@ namespace QuameZa
                 if (ret.Count > 100)
                     break;
 
-                ret.Add("nh: " + n.Key, 0);
+                ret.Add("nh: " + item.Key, 0);
             }
             if (selectedstate == "")
             {
