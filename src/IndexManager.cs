@@ -49,8 +49,8 @@ namespace QuameZa
 		static List<string> negatives = new List<string>();
 		static List<string> allowdsingle = new List<string>();
 		static List<string> removeiffirst = new List<string>();
-		static string[] saf = { "model available", "golf course", "models open", "close to", "swim & tennis", "swim and tennis", "tennis and swim", "tennis & swim", "tennis", "patio", "garden", "elevator", "sauna", "music", "north", "south", "east", "west", "water", "exercise", "media", "library", "club", "villa", "custom", "car", "top", "central", "work", "year", "need", "room", "home", "kitchen", "master", "bedroom", "garage", "floor", "fireplace", "family", "granite", "dining", "pool", "yard", "house", "hardwood", "level", "window", "plan", "storage", "backyard", "parking", "laundry", "park", "basement", "office", "quite", "porch", "spa", "beach", "stone", "bright", "country", "balcony", "landscaping", "landscape", "school", "ocean", ",marble", "stove", "renovated", "deck" };
-		static string[] sas = { "cul-de-sac", "exercise", "media", "model available", "golf course", "tennis", "patio", "garden", "elevator", "sauna", "library", "central", "kitchen", "garage", "fireplace", "granite", "pool", "yard", "hardwood", "storage", "backyard", "parking", "laundry", "park", "basement", "office", "quite", "porch", "spa", "beach", "stone", "bright", "country", "balcony", "landscaping", "landscape", "school", "ocean", ",marble", "stove", "renovated", "deck" };
+		static string[] forcedterms = { "model available", "golf course", "models open", "close to", "swim & tennis", "swim and tennis", "tennis and swim", "tennis & swim", "tennis", "patio", "garden", "elevator", "sauna", "music", "north", "south", "east", "west", "water", "exercise", "media", "library", "club", "villa", "custom", "car", "top", "central", "work", "year", "need", "room", "home", "kitchen", "master", "bedroom", "garage", "floor", "fireplace", "family", "granite", "dining", "pool", "yard", "house", "hardwood", "level", "window", "plan", "storage", "backyard", "parking", "laundry", "park", "basement", "office", "quite", "porch", "spa", "beach", "stone", "bright", "country", "balcony", "landscaping", "landscape", "school", "ocean", ",marble", "stove", "renovated", "deck" };
+		static string[] singleterms = { "cul-de-sac", "exercise", "media", "model available", "golf course", "tennis", "patio", "garden", "elevator", "sauna", "library", "central", "kitchen", "garage", "fireplace", "granite", "pool", "yard", "hardwood", "storage", "backyard", "parking", "laundry", "park", "basement", "office", "quite", "porch", "spa", "beach", "stone", "bright", "country", "balcony", "landscaping", "landscape", "school", "ocean", ",marble", "stove", "renovated", "deck" };
 
         static bool inited = false;
 		static bool binit = false;
@@ -334,11 +334,11 @@ namespace QuameZa
 					lineenders.AddRange(new string[] { "an", "a", ".", "with", "across", "and", "&", "luxury", "will" });
 
 
-					string[] luxnums = {"house", "lock", "split", "roof", "ceilings", "maker", "de", "price", "area", "court", "location", "amp", "home", "yard", "family", "value", "paint", "level", "double", "access", "ceiling", "starter", "time", "co", "range", "estate", "square", "usage", "lights", "options", "security", "condition", "flat", "use", "it", "story", "offer", "level"};
+					string[] nodescterms = {"house", "lock", "split", "roof", "ceilings", "maker", "de", "price", "area", "court", "location", "amp", "home", "yard", "family", "value", "paint", "level", "double", "access", "ceiling", "starter", "time", "co", "range", "estate", "square", "usage", "lights", "options", "security", "condition", "flat", "use", "it", "story", "offer", "level"};
 				
-					forcedincludesNoDesc.AddRange(luxnums);
+					forcedincludesNoDesc.AddRange(nodescterms);
 
-					foreach (string forced in saf)
+					foreach (string forced in forcedterms)
 					{
 						lforcedincludes.Add(forced, "");
 						lforcedincludes.Add(forced + "s", "");
@@ -400,15 +400,15 @@ namespace QuameZa
 					lforcedincludes.Clear();
 
 
-					allowdsingle.AddRange(sas);
+					allowdsingle.AddRange(singleterms);
 
 
 					stringnums.AddRange(new string[] { "sun", "mon", "thu", "thr", "wen", "fri", "sat", "one", "two", "three", "four", "five", "six", "seven", "eight", "nine", "ten", "jan", "feb", "mar", "apr", "may", "jun", "jul", "aug", "sep", "oct", "nov", "dec", "january", "february", "march", "april", "june", "july", "august", "september", "october", "november", "december", });
 
 
-					foreach (string asd in sas)
+					foreach (string single in singleterms)
 					{
-						allowdsingle.Add(asd + "s");
+						allowdsingle.Add(single + "s");
 					}
 
 					#endregion
@@ -459,36 +459,36 @@ namespace QuameZa
 
             if (Filters.ContainsKey("region_zip_id") || Filters.ContainsKey("regionid") || Filters.ContainsKey("region_id") || Filters.ContainsKey("region_neighborhood_id") || Filters.ContainsKey("region_city_id"))
             {
-                string zipzipid = "";
+                string regionid = "";
 
                 if (Filters.ContainsKey("region_zip_id"))
                 {
-                    zipzipid = Filters["region_zip_id"];
+                    regionid = Filters["region_zip_id"];
                 }
                 if (Filters.ContainsKey("region_neighborhood_id"))
                 {
-                    zipzipid = Filters["region_neighborhood_id"];
+                    regionid = Filters["region_neighborhood_id"];
                 }
                 if (Filters.ContainsKey("region_city_id"))
                 {
-                    zipzipid = Filters["region_city_id"];
+                    regionid = Filters["region_city_id"];
                 }
                 if (Filters.ContainsKey("regionid"))
                 {
-                    zipzipid = Filters["regionid"];
+                    regionid = Filters["regionid"];
                 }
                 if (Filters.ContainsKey("region_id"))
                 {
-                    zipzipid = Filters["region_id"];
+                    regionid = Filters["region_id"];
                 }
                 if (!Filters.ContainsKey("regionid"))
-                    Filters.Add("regionid", zipzipid);
+                    Filters.Add("regionid", regionid);
                 else
-                    Filters["regionid"] = zipzipid;
+                    Filters["regionid"] = regionid;
 
-                if (!RegionID_StateID.ContainsKey(zipzipid))
+                if (!RegionID_StateID.ContainsKey(regionid))
                     throw new Exception("region id " + Filters["regionid"] + " missing from RegionID_StateID");
-                zipstateid = RegionID_StateID[zipzipid];
+                zipstateid = RegionID_StateID[regionid];
                 name = StateID_Abbs[zipstateid];
             }
 
@@ -702,15 +702,15 @@ namespace QuameZa
             DateTime start = System.DateTime.Now;
             if (query != null && hasfilter)
             {
-                Filter filtrrr = new QueryFilter(boolquery);
-                fquery = new FilteredQuery(query, filtrrr);
+                Filter filter = new QueryFilter(boolquery);
+                fquery = new FilteredQuery(query, filter);
 
 
             }
             else if (query == null)
             {
-                Filter filtrrr = new QueryFilter(boolquery);
-                fquery = new FilteredQuery(boolquery, filtrrr);
+                Filter filter = new QueryFilter(boolquery);
+                fquery = new FilteredQuery(boolquery, filter);
             }
 
 
@@ -852,36 +852,36 @@ namespace QuameZa
 
             if (Filters.ContainsKey("region_zip_id") || Filters.ContainsKey("regionid") || Filters.ContainsKey("region_id") || Filters.ContainsKey("region_neighborhood_id") || Filters.ContainsKey("region_city_id"))
             {
-                string zipzipid = "";
+                string regionid = "";
 
                 if (Filters.ContainsKey("region_zip_id"))
                 {
-                    zipzipid = Filters["region_zip_id"];
+                    regionid = Filters["region_zip_id"];
                 }
                 if (Filters.ContainsKey("region_neighborhood_id"))
                 {
-                    zipzipid = Filters["region_neighborhood_id"];
+                    regionid = Filters["region_neighborhood_id"];
                 }
                 if (Filters.ContainsKey("region_city_id"))
                 {
-                    zipzipid = Filters["region_city_id"];
+                    regionid = Filters["region_city_id"];
                 }
                 if (Filters.ContainsKey("regionid"))
                 {
-                    zipzipid = Filters["regionid"];
+                    regionid = Filters["regionid"];
                 }
                 if (Filters.ContainsKey("region_id"))
                 {
-                    zipzipid = Filters["region_id"];
+                    regionid = Filters["region_id"];
                 }
                 if (!Filters.ContainsKey("regionid"))
-                    Filters.Add("regionid", zipzipid);
+                    Filters.Add("regionid", regionid);
                 else
-                    Filters["regionid"] = zipzipid;
+                    Filters["regionid"] = regionid;
 
-                if (!RegionID_StateID.ContainsKey(zipzipid))
+                if (!RegionID_StateID.ContainsKey(regionid))
                     throw new Exception("region id " + Filters["regionid"] + " missing from RegionID_StateID");
-                zipstateid = RegionID_StateID[zipzipid];
+                zipstateid = RegionID_StateID[regionid];
                 name = StateID_Abbs[zipstateid];
             }
 
@@ -1185,7 +1185,7 @@ namespace QuameZa
             ScoreDoc[] hits = tdocs.ScoreDocs;
 
             StringBuilder sb = new StringBuilder();
-            var seed = 0d;
+            var price = 0d;
 
 
             
@@ -1214,8 +1214,8 @@ namespace QuameZa
                     if (f.Name() == "price")
                     {
 
-                        if (double.TryParse(f.StringValue(), out seed))
-                            sb.Append(seed);
+                        if (double.TryParse(f.StringValue(), out price))
+                            sb.Append(price);
                         else
                             sb.Append(0);
                     }
@@ -1535,12 +1535,12 @@ namespace QuameZa
             {
                 var newkey = pk.Key;
 
-                bool naga = false;
+                bool negative = false;
 
                 foreach (string s in newkey.Split(' '))
                 {
                     if (negatives.Contains(s.ToLower()))
-                        naga = true;
+                        negative = true;
                 }
 
 
@@ -1644,7 +1644,7 @@ namespace QuameZa
 
                 }
                 newkey = newkey.Trim().Trim(',');
-                newkey += naga ? " (Negative)" : "";
+                newkey += negative ? " (Negative)" : "";
                 newkey = System.Text.RegularExpressions.Regex.Replace(newkey, @"([0-9]). ([0-9])", @"$1.$2"); //fix decimal areas from the ","/"." replace logic
                 if (newkey != "")
                 {
@@ -1657,15 +1657,15 @@ namespace QuameZa
                 }
             }
 
-            Dictionary<string, int> random = new Dictionary<string, int>();
+            Dictionary<string, int> ents = new Dictionary<string, int>();
 
             foreach (KeyValuePair<string, int> k in tmpkeys2)
             {
                 if (k.Key.Replace(" ", "").Replace("[", "").Replace("]", "").Replace(".", "").Trim().Length > 2)
-                    if (!random.ContainsKey(k.Key))
-                        random.Add(k.Key, k.Value);
+                    if (!ents.ContainsKey(k.Key))
+                        ents.Add(k.Key, k.Value);
             }
-            return random;
+            return ents;
         }
 
 
@@ -1682,10 +1682,10 @@ namespace QuameZa
             string selectedstate = "";
 
             text = text.Replace(",", ".");
-            foreach (string encs in text.Split('.'))
+            foreach (string sentence in text.Split('.'))
             {
 
-                string[] split = encs.Split(' ');
+                string[] split = sentence.Split(' ');
 
                 RegionIndex runner = FirstRegionWords;
                 int found = 0;
@@ -1785,8 +1785,8 @@ namespace QuameZa
 
             var citycheck = new List<string>();
             var citychecksize = 999999;
-            var selectedstateabb_abovecity = "";
-            var selectedstateabb2_abovecity = "";
+            var selectedstate_abovecity = "";
+            var selectedstatetext_abovecity = "";
             
             foreach (KeyValuePair<string, KeyValuePair<string, Dictionary<string, string>>> item in cities)
             {
@@ -1809,8 +1809,8 @@ namespace QuameZa
                     selectedcity = item.Value.Key;
                     citytext = RegionsById[selectedcity];
 
-                    selectedstateabb_abovecity = item.Value.Value["parent"];
-                    selectedstateabb2_abovecity = RegionsById[selectedstateabb_abovecity];
+                    selectedstate_abovecity = item.Value.Value["parent"];
+                    selectedstatetext_abovecity = RegionsById[selectedstate_abovecity];
                 }
                 if (!citycheck.Contains(item.Value.Value["parent"]))
                     citycheck.Add(item.Value.Value["parent"]);
@@ -1820,10 +1820,10 @@ namespace QuameZa
                 ret.Add("city: " + item.Key, 0);
             }
 
-            if (selectedstateabb_abovecity != "")
+            if (selectedstate_abovecity != "")
             {
-                selectedstate = selectedstateabb_abovecity;
-                electtext = selectedstateabb2_abovecity;
+                selectedstate = selectedstate_abovecity;
+                electtext = selectedstatetext_abovecity;
             }
 
 
