@@ -31,7 +31,6 @@ namespace QuameZa
         public static void Update()
         {
             fdirectorys.Clear();
-            var writers = new List<IndexWriter>();
             var syncTime = new DateTime(0);
             var reindexed = new StringBuilder();
             try
@@ -60,19 +59,17 @@ namespace QuameZa
                     var baseDirs = System.IO.Directory.GetDirectories(baseIndexDir);
                     foreach (var dir in baseDirs)
                     {
-                        string indexName = dir;
-                        var folder = new FileInfo(indexName);
+                        var folder = new FileInfo(dir);
                         Directory d = FSDirectory.Open(folder);
                         // The dictionary key is the last path segment, for example "CA_active" or
                         // "all_inactive". It must match the state_status keys built per row.
-                        var key = Path.GetFileName(indexName);
+                        var key = Path.GetFileName(dir);
                         fdirectorys.Add(key, d);
                     }
                 }
-                int ubd = 0;
                 do
                 {
-                    MySqlConnection cc = null;
+                    MySqlConnection connection = null;
                     var passTime = syncTime;
                     var passReindexed = reindexed.ToString();
                     try
@@ -81,9 +78,9 @@ namespace QuameZa
                         // Connection is opened per pass with pooling disabled, so each pass starts
                         // a fresh session; the session-level isolation setting in the query
                         // applies only to that pass.
-                        string ce = System.Configuration.ConfigurationManager.AppSettings["IndexDBConnection"];
-                        cc = new MySqlConnection(ce);
-                        cc.Open();
+                        string connectionString = System.Configuration.ConfigurationManager.AppSettings["IndexDBConnection"];
+                        connection = new MySqlConnection(connectionString);
+                        connection.Open();
                         var reindexedIds = reindexed.ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(idValue => idValue.Trim()).ToArray();
                         // Pages by "updated >= @updated" in batches of 100. Rows sharing the last
                         // timestamp would be read again on the next pass, so ids already handled
@@ -92,7 +89,7 @@ namespace QuameZa
                         // updated >= 10:00:05 and, at 10:00:05 itself, id not in (@id0, @id1).
                         var q = "\r\nSET SESSION TRANSACTION ISOLATION LEVEL READ UNCOMMITTED ;\r\nselect rs.name state\r\n,rs.abbreviated\r\n,rz.zip zip\r\n,rc.name city\r\n,rn.name neighborhood\r\n,r.name region\r\n\r\n,lt.name listing_type\r\n,ltp.name listing_parent_type \r\n\r\n,ag.original_name agent_name\r\n,ag.address \t\tagent_address\r\n,ag.phone \t\t\tagent_phone\r\n,ag.phone_office \tagent_phone_office\r\n,ag.phone_fax \t\tagent_phone_fax\r\n,ag.email \t\t\tagent_email\r\n,ag.summary\t\t\tagent_summary\r\n,ag.url\t\t\t\tagent_url\r\n,ag.donotdisplay\tagent_dontdisplay\r\n,ag.comments\t\tagent_comments\r\n,ag.image\t\t\tagent_image\r\n,ag.points\t\t\tagent_points\r\n\r\n,ag1.original_name agent1_name\r\n,ag1.address \t\tagent1_address\r\n,ag1.phone \t\t\tagent1_phone\r\n,ag1.phone_office agent1_phone_office\r\n,ag1.phone_fax \tagent1_phone_fax\r\n,ag1.email \t\t\tagent1_email\r\n,ag1.summary\t\tagent1_summary\r\n,ag1.url\t\t\t\tagent1_url\r\n,ag1.donotdisplay\tagent1_dontdisplay\r\n,ag1.comments\t\tagent1_comments\r\n,ag1.image\t\t\tagent1_image\r\n,ag1.points\t\t\tagent1_points\r\n\r\n,of.original_name\toffice_name\r\n,of.phone\t\t\toffice_phone\r\n,of.phone_fax\t\toffice_phone_fax\r\n,of.url\t\t\t\toffice_url\r\n,of.slogan\t\t\toffice_slogen\r\n,of.address_normalized office_address\r\n\r\n,of1.original_name\toffice1_name\r\n,of1.phone\t\t\toffice1_phone\r\n,of1.phone_fax\t\toffice1_phone_fax\r\n,of1.url\t\t\t\toffice1_url\r\n,of1.slogan\t\t\toffice1_slogen\r\n,of1.address_normalized office1_address\r\n\r\n,l.* \r\nfrom (select * from listing   \r\nwhere updated>=@updated \r\n" + (reindexedIds.Length > 0 ? " and (updated>@updated or id not in (" + string.Join(",", reindexedIds.Select((idValue, idPosition) => "@id" + idPosition)) + "))" : "") + "\r\norder by updated limit 100) l\r\ninner join region rs on rs.id=l.region_state_id\r\nleft outer join region_zip rz on rz.id=l.region_zip_id\r\nleft outer join region rc on rc.id=l.region_city_id\r\nleft outer join region rn on rn.id=l.region_neighborhood_id\r\nleft outer join region r on r.id=l.region_id\r\nleft outer join listing_type lt on lt.id=l.listing_type_id\r\nleft outer join listing_type ltp on ltp.id=l.listing_type_parent_id\r\nleft outer join agent ag on ag.id=l.listing_agent_primary_id\r\nleft outer join agent ag1 on ag1.id=l.listing_agent_1_id\r\nleft outer join office of on of.id=l.listing_office_primary_id\r\nleft outer join office of1 on of1.id=l.listing_office_1_id\r\norder by updated limit 100;\r\nCOMMIT ;";
                         Log(q);
-                        MySqlCommand cmd = cc.CreateCommand();
+                        MySqlCommand cmd = connection.CreateCommand();
                         cmd.CommandText = q;
                         cmd.Parameters.AddWithValue("@updated", syncTime.ToString("yyyy-MM-dd HH:mm:ss"));
                         for (int idIndex = 0; idIndex < reindexedIds.Length; idIndex++)
@@ -201,9 +198,7 @@ namespace QuameZa
                             row.Add("hash", hash);
 
                             var key = state + "_" + status;
-                            var fullKey = "all_" + status;
-
-                            var det = false;
+                            var unchanged = false;
                             var upd = false;
                             var listingExistsFull = false;
                             Log("key:" + key + "<br/>");
@@ -241,8 +236,7 @@ namespace QuameZa
                                     var hashFound = "";
                                     using (var search = new SearchService(new DirectoryIndexSearcher(new DirectoryInfo(baseIndexDir + "/" + key), true)))
                                     {
-                                        var temp = search.SearchIndex(new TermQuery(new Term("id", id)));
-                                        var dupDocs = temp.Results;
+                                        var dupDocs = search.SearchIndex(new TermQuery(new Term("id", id))).Results;
                                         listingExistsFull = dupDocs.Count() > 0;
                                         if (listingExistsFull)
                                         {
@@ -250,14 +244,14 @@ namespace QuameZa
                                         }
                                     }
                                     Log("Found:" + listingExistsFull + " <br/>");
-                                    // det and upd are never reset between the two passes, so a hit
+                                    // unchanged and upd are never reset between the two passes, so a hit
                                     // in the state index also stops the insert into the combined
                                     // index on the second pass.
                                     if (listingExistsFull)  //this listing already exists in one of the folders active/inactive
                                     {
                                         if (hashFound == hash)  //the stored hash matches, so the listing is unchanged
                                         {
-                                            det = true;
+                                            unchanged = true;
                                             Log("listing unchanged:" + id + "<br/>");
                                         }
                                         else //if the document exists but was changed, then this code is executed.
@@ -301,7 +295,7 @@ namespace QuameZa
                                         Log("listing deleted from oposit status:" + id + "<br/>");
                                     }
                                 }
-                                if (!det && !upd) //this is new listing so create  file with listings to be indexed, will index it after the loop is finished
+                                if (!unchanged && !upd) //this is new listing so create  file with listings to be indexed, will index it after the loop is finished
                                 {
                                     if (!fullIndex.ContainsKey(baseIndexDir + "/" + key))
                                     {
@@ -315,7 +309,6 @@ namespace QuameZa
                                 key = "all_" + status;
                                 oposit = "all_" + (status == "active" ? "inactive" : "active");
                             }
-                            ubd++;
                         }
                         stats += "proc loop ms:" + DateTime.Now.Subtract(now).TotalMilliseconds + "\r\n";
                         now = DateTime.Now;
@@ -334,7 +327,7 @@ namespace QuameZa
                                     var writer = new DirectoryIndexWriter(new DirectoryInfo(list.Key), false);
                                     using (var index = new IndexService(writer))
                                     {
-                                        var result = index.IndexEntities(list.Value, new IndexDefinition());
+                                        index.IndexEntities(list.Value, new IndexDefinition());
                                     }
                                     doingIndexBatch = true;
                                 }
@@ -385,7 +378,7 @@ namespace QuameZa
                         }
                         stats += "disposed ms:" + DateTime.Now.Subtract(now).TotalMilliseconds + "\r\n";
 
-                        cc.Close();
+                        connection.Close();
 
                         foreach (var target in updateModeFolderTargets)
                         {
@@ -428,8 +421,8 @@ namespace QuameZa
                     finally
                     {
                         // Closing the connection closes its reader too, also when the pass fails.
-                        if (cc != null)
-                            cc.Close();
+                        if (connection != null)
+                            connection.Close();
                     }
                 }
                 while (!stop);
@@ -470,7 +463,6 @@ namespace QuameZa
         public static void UpdateFromaPackage()
         {
             fdirectorys.Clear();
-            var writers = new List<IndexWriter>();
             Log("Child mode entered");
             try
             {
@@ -481,15 +473,13 @@ namespace QuameZa
                     var baseDirs = System.IO.Directory.GetDirectories(baseIndexDir);
                     foreach (var dir in baseDirs)
                     {
-                        string indexName = dir;
-                        var folder = new FileInfo(indexName);
+                        var folder = new FileInfo(dir);
                         Directory d = FSDirectory.Open(folder);
-                        var key = Path.GetFileName(indexName);
+                        var key = Path.GetFileName(dir);
                         fdirectorys.Add(key, d);
                     }
                 }
 
-                int ubd = 0;
 
                 /* Loop: get the packages from the shared storage, then reindex with the imported data.
                    Goes to sleep if there are no packages. */
@@ -657,7 +647,6 @@ namespace QuameZa
                                         fullIndex[baseIndexDir + "/" + fullKey].Add(row);
                                         Log("listing inserted:" + id + "<br/>");
                                     }
-                                    ubd++;
                                 }
                             }
                             stats += "proc loop ms:" + DateTime.Now.Subtract(now).TotalMilliseconds + "\r\n";
@@ -676,7 +665,7 @@ namespace QuameZa
                                         var writer = new DirectoryIndexWriter(new DirectoryInfo(list.Key), false);
                                         using (var index = new IndexService(writer))
                                         {
-                                            var result = index.IndexEntities(list.Value, new IndexDefinition());
+                                            index.IndexEntities(list.Value, new IndexDefinition());
                                         }
                                         doingIndexBatch = true;
                                     }
