@@ -602,7 +602,7 @@ namespace QuameZa
                             else if (lkey == "regiontext")
                             {
 
-                                string regex = filtr.Replace(",", " ");
+                                string words = filtr.Replace(",", " ");
 
                                 filtr = "\"" + filtr.Replace(",", "") + "\"~999";
                                 dbg += "<br/>regiontext:" + filtr + " (must)";
@@ -611,7 +611,7 @@ namespace QuameZa
                                 boolquery.Add(query2, BooleanClause.Occur.SHOULD);
 
                                 dbg += "<br/>regiontext:" + filtr + " (must)";
-                                Query query3 = qp.Parse(regex);
+                                Query query3 = qp.Parse(words);
                                 boolquery.Add(query3, BooleanClause.Occur.MUST);
 
                                 hasfilter = true;
@@ -966,8 +966,8 @@ namespace QuameZa
                 else
                 {
 
-                    FileInfo indexlistingsinactive = new FileInfo(choice);
-                    reader = IndexReader.Open(FSDirectory.Open(indexlistingsinactive), true);
+                    FileInfo indexfolder = new FileInfo(choice);
+                    reader = IndexReader.Open(FSDirectory.Open(indexfolder), true);
                     if (!Readers.ContainsKey(choice))
                         Readers.Add(choice, reader);
                     dbg += "index opened: " + choice + " (active:" + active + ", stateid:" + zipstateid + ")" + "<br/>";
@@ -1048,10 +1048,10 @@ namespace QuameZa
                                     {
                                         BooleanQuery bq = new BooleanQuery();
                                         bq.SetMinimumNumberShouldMatch(1);
-                                        string[] urprops = filtr.Split(new string[] { " or " }, StringSplitOptions.RemoveEmptyEntries);
-                                        foreach (var urprop in urprops)
+                                        string[] listingtypes = filtr.Split(new string[] { " or " }, StringSplitOptions.RemoveEmptyEntries);
+                                        foreach (var listingtype in listingtypes)
                                         {
-                                            var myprop = urprop;
+                                            var myprop = listingtype;
                                             if (PropertyTypes.ContainsKey(myprop))
                                                 myprop = PropertyTypes[myprop];
                                             bq.Add(new TermQuery(new Term("listing_type_id", myprop)), BooleanClause.Occur.SHOULD);
